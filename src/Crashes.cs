@@ -124,7 +124,7 @@ namespace Fragmentation
 				catch (Exception e) { Why = "Leaks, smoke and dust need a newer Volumetric Explosions than the one installed (" + e.GetType().Name + "): get the one in this mod's download."; }
 			}
 			if (Why.Length > 0) Frag.Log(Why);
-			if (hooked) StartCoroutine(WarmUp());
+			StartCoroutine(WarmUp());
 		}
 
 		// Get the explosion mod's first burst, and the first use of our own effects, off the frames of the first crash:
@@ -138,7 +138,7 @@ namespace Fragmentation
 			Vessel v = FlightGlobals.ActiveVessel;
 			if (v == null) yield break;
 			long w0 = System.Diagnostics.Stopwatch.GetTimestamp();
-			try { Feed.Warm(v.CoM + (Vector3)FlightGlobals.getUpAxis(v.mainBody, v.CoMD) * 300f); }
+			try { if (hooked) Feed.Warm(v.CoM + (Vector3)FlightGlobals.getUpAxis(v.mainBody, v.CoMD) * 300f); }
 			catch (Exception) { yield break; }
 			try { Hull.Inside(); Marks.Prepare(v.CoM); Bits.Prepare(); Sparks.Prepare(); Sounds.Prepare(); Paints.Warm(v); }
 			catch (Exception e) { Frag.Log("could not make ready: " + e.Message); }

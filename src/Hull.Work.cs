@@ -545,7 +545,7 @@ namespace Fragmentation
             m.mainTexture = tex;
             if (m.HasProperty("_SpecColor")) m.SetColor("_SpecColor", new Color(0.35f, 0.35f, 0.35f));
             if (m.HasProperty("_Shininess")) m.SetFloat("_Shininess", 0.25f);
-            return m;
+            return inside = m;
         }
 
         // One detached piece as its own mesh: the cells' outer and inner faces

@@ -18,7 +18,8 @@ namespace Fragmentation
         public string problem = "";
         public Vector3[] p, n;
         public Vector2[] uv;
-        public Vector4[] t, uv2, t2;
+        public Vector2[] uv2;
+        public Vector4[] t, t2;
         public int[] slot;       // which section each triangle came from
         public int[] cellOf;     // which cell each triangle belongs to
 

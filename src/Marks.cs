@@ -662,8 +662,8 @@ namespace Fragmentation
                 {
                     int i = ring * (rays + 1) + k, j = i + 1;
                     int o = i + (rays + 1), q = o + 1;
-                    tris.Add(i); tris.Add(o); tris.Add(j);
-                    tris.Add(j); tris.Add(o); tris.Add(q);
+                    tris.Add(i); tris.Add(j); tris.Add(o);
+                    tris.Add(j); tris.Add(q); tris.Add(o);
                 }
             }
             var mesh = new Mesh();
