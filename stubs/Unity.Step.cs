@@ -139,7 +139,10 @@ namespace UnityEngine
         // One step: the waiting forces, the motion of each body (jointed bodies as one), then the contacts.
         public static void Step(float dt)
         {
-            Rigidbody[] moving = UnityEngine.Object.FindObjectsOfType<Rigidbody>().Where(r => !r.isKinematic).ToArray();
+            Rigidbody[] bodies = UnityEngine.Object.FindObjectsOfType<Rigidbody>();
+            // Forces on a kinematic body come to nothing.
+            foreach (Rigidbody r in bodies) if (r.isKinematic) r.linear = r.angular = Vector3.zero;
+            Rigidbody[] moving = bodies.Where(r => !r.isKinematic).ToArray();
             foreach (Rigidbody r in moving)
             {
                 r.velocity += r.linear + (r.useGravity ? gravity * dt : Vector3.zero);
