@@ -161,17 +161,19 @@ namespace Fragmentation
             if (Piece.Is(with)) return;
             Hits owner = Crashes.OwnerOf(with);
             if (owner != null && owner.part != null && owner.part.vessel == part.vessel) return;
-            // The enhancer's ground hit of this step is the same blow, already counted.
-            if (owner == null && punched) return;
             Vector3 at = Vector3.zero, up = Vector3.zero;
             foreach (ContactPoint contact in c.contacts)
             {
                 at += contact.point;
                 up += contact.normal.normalized;
             }
-            touches += c.contacts.Length;
-            point += at;
-            normal += up;
+            // The enhancer's ground hit of this step is the same blow, already counted; only what ground it is, is new.
+            if (owner != null || !punched)
+            {
+                touches += c.contacts.Length;
+                point += at;
+                normal += up;
+            }
             at /= c.contacts.Length;
             up = up.normalized;
             if (owner != null)

@@ -271,12 +271,31 @@ namespace Stand
             foreach (Vessel v in FlightGlobals.VesselsLoaded)
                 if (v != null && !v.packed)
                     foreach (Part p in v.parts)
-                        if (p != null && p.rb != null) p.rb.AddForce((Vector3)FlightGlobals.getGeeForceAtPosition(p.rb.worldCenterOfMass, body), ForceMode.Acceleration);
+                        if (p != null && p.rb != null)
+                        {
+                            p.rb.AddForce((Vector3)FlightGlobals.getGeeForceAtPosition(p.rb.worldCenterOfMass, body), ForceMode.Acceleration);
+                            Float(p, body);
+                        }
             FlightIntegrator fi = FlightIntegrator.ActiveVesselFI;
             Vessel flown = FlightGlobals.ActiveVessel;
             if (fi == null || !fi.isRunning || flown == null || fi.Vessel != flown || flown.packed || flown.state == Vessel.State.DEAD) return;
             foreach (physicalObject o in UnityEngine.Object.FindObjectsOfType<physicalObject>())
                 if (o.rb != null && !o.rb.isKinematic) o.rb.AddForce((Vector3)FlightGlobals.getGeeForceAtPosition(o.rb.worldCenterOfMass, body), ForceMode.Acceleration);
+        }
+
+        // The sea holds up what is in it, by the water it puts aside, and slows it, as a box of the part's size.
+        static void Float(Part p, CelestialBody body)
+        {
+            if (!body.ocean || p.collider == null) return;
+            Vector3 box = p.collider.bounds.size, at = p.rb.worldCenterOfMass;
+            float size = Mathf.Pow(Mathf.Max(1e-3f, box.x * box.y * box.z), 1f / 3f);
+            float under = Mathf.Clamp01(0.5f - (float)body.GetAltitude(at) / size);
+            if (under <= 0f) return;
+            float water = (float)body.oceanDensity, g = (float)FlightGlobals.getGeeForceAtPosition(at, body).magnitude;
+            Vector3 v = p.rb.velocity;
+            float slowing = Mathf.Min(0.5f, 0.5f * water * size * size * under * v.magnitude * Time.fixedDeltaTime / p.rb.mass);
+            p.rb.AddForce((Vector3)FlightGlobals.getUpAxis(body, at) * (water * size * size * size * under * g / p.rb.mass) - v * (slowing / Time.fixedDeltaTime), ForceMode.Acceleration);
+            p.rb.angularVelocity *= 1f - 0.05f * under;
         }
 
         // The game's own rules on a contact: the collision enhancer's word of a fast hit on the ground, and a part
