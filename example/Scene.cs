@@ -79,8 +79,8 @@ namespace Example
             parent.attachNodes[1].attachedPart = child;
             var joint = child.gameObject.AddComponent<ConfigurableJoint>();
             joint.connectedBody = parent.rb;
-            joint.angularXDrive = joint.angularYZDrive = new JointDrive { positionSpring = 50000f, positionDamper = 2000f, maximumForce = float.MaxValue };
             child.attachJoint = child.gameObject.AddComponent<PartJoint>();
+            joint.angularXDrive = joint.angularYZDrive = new JointDrive { positionSpring = child.attachJoint.stiffness, positionDamper = 2000f, maximumForce = float.MaxValue };
             child.attachJoint.joints.Add(joint);
         }
 

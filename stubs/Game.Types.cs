@@ -134,7 +134,7 @@ public class AttachNode
 public class PartJoint : MonoBehaviour
 {
     public List<ConfigurableJoint> joints = new List<ConfigurableJoint>();
-    public float stiffness = 1000000f;
+    public float stiffness = 50000f;
 }
 
 // The game's guard against fast parts passing through what they hit.

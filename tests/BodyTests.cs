@@ -9,9 +9,9 @@ using Xunit;
 namespace Tests
 {
     // The wreck's rigid-body maths (Body in Fragmentation.cs) on a craft of two parts.
-    public class BodyTests
+    public class BodyTests : Flights
     {
-        static Vessel TwoParts()
+        Vessel TwoParts()
         {
             Game.EnterFlight(new World());
             return Example.Scene.Craft("two", new[] { "tank", "engine" }, Vector3.up * 100f, Vector3.up, Vector3.zero);
