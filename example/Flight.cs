@@ -27,7 +27,7 @@ namespace Example
 
         /// <summary>
         /// Enters flight on the world and sets the craft going at a speed and angle below level, so that its nose comes
-        /// down by the world's origin about a second on; the other craft stands 8 m beyond.
+        /// down by the world's origin about a second on; the other craft stands where it is halfway down.
         /// </summary>
         public static Vessel Set(World world, IList<string> parts, float speed, float angle, IList<string> other = null)
         {
@@ -43,7 +43,9 @@ namespace Example
             if (other != null)
             {
                 float tall = other.Sum(k => Scene.Kinds[k].length);
-                Scene.Craft("Craft in the way", other, meet + forward * 8f + up * (tall + 0.05f), up, Vector3.zero);
+                // Where the craft is halfway down.
+                Vector3 way = meet - forward * (0.5f * speed * Mathf.Cos(a) * t);
+                Scene.Craft("Craft in the way", other, way + up * (tall + 0.05f), up, Vector3.zero);
             }
             FlightCamera.fetch.transform.position = meet + Vector3.right * 30f + up * 5f;
             Game.Fly(craft);

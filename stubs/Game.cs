@@ -43,7 +43,7 @@ namespace Stand
             return inside != hole;
         }
 
-        internal override bool Inside(Vector3 p, out float depth, out Vector3 normal)
+        internal override bool Inside(Vector3 p, Vector3 came, out float depth, out Vector3 normal)
         {
             depth = (float)(body.Radius + height - ((Vector3d)p - body.position).magnitude);
             normal = (Vector3)FlightGlobals.getUpAxis(body, p);
@@ -240,6 +240,7 @@ namespace Stand
         public static void Frame()
         {
             float dt = Time.fixedDeltaTime;
+            VolumetricExplosions.Sources.Frame();
             if (!Paused)
             {
                 Time.fixedTime += dt;
@@ -256,7 +257,6 @@ namespace Stand
             Time.unscaledDeltaTime = dt;
             Messages.Broadcast("Update");
             Messages.Coroutines();
-            VolumetricExplosions.Sources.Frame();
             UnityEngine.Rendering.AsyncGPUReadback.Frame();
             Lifetime.Sweep();
             Wait();

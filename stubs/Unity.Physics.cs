@@ -115,11 +115,18 @@ namespace UnityEngine
         // The collider's own box, in its object's space.
         internal virtual Bounds Local => new Bounds(Vector3.zero, Vector3.zero);
 
-        internal IEnumerable<Vector3> Corners()
+        internal IEnumerable<Vector3> Corners() => Points(false);
+
+        // The box's corners; with edges, the middles of its edges and faces too, so that two boxes meeting square on
+        // are found touching.
+        internal IEnumerable<Vector3> Points(bool edges)
         {
             Bounds b = Local;
-            for (int s = 0; s < 8; s++)
-                yield return transform.TransformPoint(b.center + Vector3.Scale(b.extents, new Vector3((s & 1) == 0 ? -1 : 1, (s & 2) == 0 ? -1 : 1, (s & 4) == 0 ? -1 : 1)));
+            for (int x = -1; x <= 1; x++)
+                for (int y = -1; y <= 1; y++)
+                    for (int z = -1; z <= 1; z++)
+                        if ((x != 0 && y != 0 && z != 0) || edges && (x != 0 || y != 0 || z != 0))
+                            yield return transform.TransformPoint(b.center + Vector3.Scale(b.extents, new Vector3(x, y, z)));
         }
 
         public Bounds bounds
@@ -132,25 +139,37 @@ namespace UnityEngine
             }
         }
 
-        // How deep a point lies inside, and the outward face it is nearest to; false when it is outside.
-        internal virtual bool Inside(Vector3 p, out float depth, out Vector3 normal)
+        // How deep a point lies inside, and the outward face it came in by (over the way it came this step), or else
+        // the face it is nearest to; false when it is outside.
+        internal virtual bool Inside(Vector3 p, Vector3 came, out float depth, out Vector3 normal)
         {
             Bounds b = Local;
-            Vector3 q = transform.InverseTransformPoint(p) - b.center, s = Vector3.Scale(b.extents, transform.lossyScale);
-            q = Vector3.Scale(q, transform.lossyScale);
+            Vector3 scale = transform.lossyScale, s = Vector3.Scale(b.extents, scale);
+            Vector3 q = Vector3.Scale(transform.InverseTransformPoint(p) - b.center, scale);
+            Vector3 from = Vector3.Scale(transform.InverseTransformPoint(p - came) - b.center, scale);
             depth = float.MaxValue;
             normal = Vector3.up;
+            int entered = -1;
+            float latest = -1f;
             for (int i = 0; i < 3; i++)
             {
-                float d = s[i] - Math.Abs(q[i]);
-                if (d < 0) return false;
-                if (d < depth)
+                if (s[i] - Math.Abs(q[i]) < 0) return false;
+                // The face crossed last on the way in is the one it came through.
+                if (Math.Abs(from[i]) > s[i] && Math.Abs(from[i] - q[i]) > 1e-9f)
                 {
-                    depth = d;
-                    Vector3 axis = Vector3.zero;
-                    axis[i] = q[i] >= 0 ? 1 : -1;
-                    normal = transform.TransformDirection(axis);
+                    float t = (Math.Abs(from[i]) - s[i]) / Math.Abs(from[i] - q[i]);
+                    if (t > latest) { latest = t; entered = i; }
                 }
+            }
+            for (int i = 0; i < 3; i++)
+            {
+                float side = entered >= 0 ? Math.Sign(from[entered]) : Math.Sign(q[i]);
+                float d = s[i] - q[i] * (side == 0 ? 1 : side);
+                if (entered >= 0 ? i != entered : d >= depth) continue;
+                depth = d;
+                Vector3 axis = Vector3.zero;
+                axis[i] = side >= 0 ? 1 : -1;
+                normal = transform.TransformDirection(axis);
             }
             return true;
         }

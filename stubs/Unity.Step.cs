@@ -189,12 +189,12 @@ namespace UnityEngine
                     if (og == g || orb != null && !Pairs(rb, orb)) continue;
                     // Between two moving bodies each pair is looked at once, from the first, both ways round.
                     if (og != null && c.GetInstanceID() > o.GetInstanceID()) continue;
-                    foreach (Vector3 p in c.Corners())
-                        if (o.Inside(p, out float depth, out Vector3 n))
+                    foreach (Vector3 p in c.Points(og != null))
+                        if (o.Inside(p, (g.At(p) - (og != null ? og.At(p) : Vector3.zero)) * dt, out float depth, out Vector3 n))
                             contacts.Add(Meet(touchOf, c, o, rb, orb, g, og, p, n, depth));
                     if (og == null) continue;
-                    foreach (Vector3 p in o.Corners())
-                        if (c.Inside(p, out float depth, out Vector3 n))
+                    foreach (Vector3 p in o.Points(true))
+                        if (c.Inside(p, (og.At(p) - g.At(p)) * dt, out float depth, out Vector3 n))
                             contacts.Add(Meet(touchOf, c, o, rb, orb, g, og, p, -n, depth));
                 }
             }

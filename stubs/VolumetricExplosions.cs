@@ -1,6 +1,7 @@
 // Stand-in for Volumetric Explosions, the smoke and fire mod: it asks its sources each frame and keeps what it is
-// handed (how many of each, and the last), so that it can be printed. It draws nothing.
+// handed (how many of each, the last, and this frame's flames and trails), so that it can be printed. It draws nothing.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace VolumetricExplosions
@@ -28,16 +29,24 @@ namespace VolumetricExplosions
         public static bool Ready = true;
         public static int Burnings;
         public static Exhaust LastBurning;
+        // What was handed this frame.
+        public static readonly List<Exhaust> Flames = new List<Exhaust>();
 
         public static bool Burning(ref Exhaust x)
         {
             Burnings++;
             LastBurning = x;
+            Flames.Add(x);
             return true;
         }
 
-        // Called by the frame loop: the mod asks its sources for this frame's fires and smoke.
-        public static void Frame() => Asked?.Invoke();
+        // Called by the frame loop as a frame begins: it asks its sources for this frame's fires and smoke.
+        public static void Frame()
+        {
+            Flames.Clear();
+            Trails.Handed.Clear();
+            Asked?.Invoke();
+        }
 
         public static int Listening => Asked?.GetInvocationList().Length ?? 0;
     }
@@ -46,11 +55,13 @@ namespace VolumetricExplosions
     {
         public static int Smokes, Warmed;
         public static Trail LastSmoke;
+        public static readonly List<Trail> Handed = new List<Trail>();
 
         public static bool Smoking(ref Trail x)
         {
             Smokes++;
             LastSmoke = x;
+            Handed.Add(x);
             return true;
         }
 

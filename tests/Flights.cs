@@ -37,10 +37,10 @@ namespace Tests
         // What the mod has written to the log since the last flight began.
         protected string Log => string.Join("\n", Kit.Lines.Skip(logged));
 
-        protected Vessel Crash(string ground = "soil", string parts = "pod,tank,engine", float speed = 60f, float angle = 30f, string other = null)
+        protected Vessel Crash(string ground = "soil", string parts = "pod,tank,engine", float speed = 60f, float angle = 30f, string other = null, World world = null)
         {
             logged = Kit.Lines.Count;
-            return Example.Flight.Set(Example.Flight.WorldFor(ground), parts.Split(','), speed, angle, other?.Split(','));
+            return Example.Flight.Set(world ?? Example.Flight.WorldFor(ground), parts.Split(','), speed, angle, other?.Split(','));
         }
 
         protected static Hits HitsOf(Part p) => p.GetComponent<Hits>();
