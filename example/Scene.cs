@@ -21,6 +21,8 @@ namespace Example
             public bool box, crewed, engine;
             public Color paint;
             public (string name, double amount, float density)[] holds = new (string, double, float)[0];
+            public Mesh mesh;
+            public Material material;
         }
 
         public static readonly Dictionary<string, Kind> Kinds = new Dictionary<string, Kind>
@@ -39,9 +41,15 @@ namespace Example
             g.transform.SetPositionAndRotation(at, turn);
             var model = new GameObject("model");
             model.transform.SetParent(g.transform, false);
-            Mesh mesh = k.box ? Box(k.radius, k.length) : Tube(k.radius, k.length, k.engine ? 0.35f : k.crewed ? 0.55f : 1f);
+            // Every part of a kind is drawn with its kind's one mesh and paint, as the game's parts share their prefab's.
+            if (k.mesh == null)
+            {
+                k.mesh = k.box ? Box(k.radius, k.length) : Tube(k.radius, k.length, k.engine ? 0.35f : k.crewed ? 0.55f : 1f);
+                k.material = Paint(k);
+            }
+            Mesh mesh = k.mesh;
             model.AddComponent<MeshFilter>().sharedMesh = mesh;
-            model.AddComponent<MeshRenderer>().sharedMaterial = Paint(k);
+            model.AddComponent<MeshRenderer>().sharedMaterial = k.material;
             var collider = model.AddComponent<MeshCollider>();
             collider.sharedMesh = mesh;
             collider.convex = true;

@@ -127,7 +127,14 @@ namespace UnityEngine
             public Group a, b;          // b is null against what does not move
             public Touch touch;
             public Vector3 point, normal;
-            public float depth, pushed;
+            public float depth, pushed, friction;
+        }
+
+        // A collider's own surface grips as it says; where neither has one, a little friction.
+        static float Grip(Collider c, Collider o)
+        {
+            float most = Math.Max(c.sharedMaterial != null ? c.sharedMaterial.dynamicFriction : 0f, o.sharedMaterial != null ? o.sharedMaterial.dynamicFriction : 0f);
+            return most > 0f ? most : Friction;
         }
 
         static Rigidbody Root(Dictionary<Rigidbody, Rigidbody> up, Rigidbody r)
@@ -225,7 +232,7 @@ namespace UnityEngine
                     if (speed < 1e-6f || j <= 0f) continue;
                     Vector3 way = slide / speed;
                     float tm = 1f / (k.a.Inverse(k.point, way) + (k.b != null ? k.b.Inverse(k.point, way) : 0f));
-                    Give(k, -way * Math.Min(speed * tm, Friction * j));
+                    Give(k, -way * Math.Min(speed * tm, k.friction * j));
                 }
             foreach (Group g in groups.Values) g.Back();
             foreach (Contact k in contacts) k.touch.impulse += k.normal * k.pushed;
@@ -237,7 +244,7 @@ namespace UnityEngine
             if (!touchOf.TryGetValue((c.GetInstanceID(), o.GetInstanceID()), out Touch t))
                 touchOf[(c.GetInstanceID(), o.GetInstanceID())] = t = new Touch { mine = c, other = o, body = rb, otherBody = orb };
             t.points.Add(new ContactPoint { point = p, normal = n, thisCollider = c, otherCollider = o, separation = -depth });
-            return new Contact { a = g, b = og, touch = t, point = p, normal = n, depth = depth };
+            return new Contact { a = g, b = og, touch = t, point = p, normal = n, depth = depth, friction = Grip(c, o) };
         }
 
         static Vector3 Relative(Contact k) => k.a.At(k.point) - (k.b != null ? k.b.At(k.point) : Vector3.zero);

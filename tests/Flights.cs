@@ -14,6 +14,13 @@ namespace Tests
     public abstract class Flights : IDisposable
     {
         static Dictionary<string, string> installed;
+
+        // Keystone holds one recording of the mod's, of a crunch.
+        static Flights()
+        {
+            AudioClip recorded = AudioClip.Create("recorded crunch", 44100, 1, 44100, false);
+            Keystone.Sounds.Held["Fragmentation"] = new Dictionary<string, AudioClip> { ["crunch-recorded"] = recorded };
+        }
         int logged;
 
         protected Flights()
@@ -47,12 +54,14 @@ namespace Tests
 
         protected static int Named(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => g.name == name);
 
-        // Crashes the craft again, with another seed each time, until what is looked for comes about; whether it did.
-        protected bool Sometime(Func<Vessel> crash, Func<bool> seen, float seconds, int tries = 12)
+        // Crashes the craft again, each time with another seed and parts made anew (so their skins are cut otherwise), until
+        // what is looked for comes about; whether it did.
+        protected bool Sometime(Func<Vessel> crash, Func<bool> seen, float seconds, int tries = 16)
         {
             for (int i = 1; i <= tries; i++)
             {
                 if (FlightGlobals.ready) Game.LeaveFlight();
+                foreach (Example.Scene.Kind kind in Example.Scene.Kinds.Values) kind.mesh = null;
                 UnityEngine.Random.InitState(i);
                 crash();
                 if (RunUntil(seen, seconds)) return true;

@@ -71,12 +71,12 @@ namespace Tests
         // An unlit leak of fuel alone, which runs for some seconds: the stain it has laid by then.
         (float kg, float across) Leaking(string ground)
         {
-            Vessel v = Crash(ground, "tank,engine", 40f, 30f, world: new World { oxygen = false, runway = ground == "runway" ? 600f : 0f });
+            Vessel v = Crash(ground, "tank,engine", 25f, 20f, world: new World { oxygen = false, runway = ground == "runway" ? 600f : 0f });
             v.rootPart.Resources.First(r => r.resourceName == "Oxidizer").amount = 0;
             Assert.True(RunUntil(() => Stains() > 0, 4f), Log);
             (float kg, float across) first = Stain();
             Game.Run(2f);
-            Assert.True(Stain().kg > first.kg && Stain().across > first.across);
+            Assert.True(Stain().kg > first.kg && Stain().across > first.across, Log + Marks.StainsSaid() + first);
             return Stain();
         }
 
