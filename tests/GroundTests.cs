@@ -231,6 +231,23 @@ namespace Tests
         }
 
         [Fact]
+        public void Grass_the_game_tags_as_paving_is_told_from_the_paving()
+        {
+            CelestialBody body = Stand.Game.EnterFlight(new Stand.World { runway = 100f });
+            var lawn = new GameObject("space centre lawn") { layer = 15, tag = "KSC" };
+            Stand.Surface grass = lawn.AddComponent<Stand.Surface>();
+            grass.body = body;
+            grass.height = 5.01;
+            grass.patch = 40f;
+            grass.patchAt = new Vector3(0f, 5f, 300f);
+            lawn.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = "ksc_grass" };
+            Ground.Prepare(Vector3.up * 5f);
+            Assert.True(Crashes.Paved(grass));
+            Assert.True(Ground.Lawn(new Vector3(0f, 5f, 300f), Vector3.up));
+            Assert.False(Ground.Lawn(Vector3.up * 5f, Vector3.up));
+        }
+
+        [Fact]
         public void The_inside_material_is_made_once()
         {
             Assert.Same(Hull.Inside(), Hull.Inside());

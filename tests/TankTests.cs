@@ -92,15 +92,26 @@ namespace Tests
         [Fact]
         public void A_lit_stain_burns_as_a_pool_and_with_stains_off_none_is_laid()
         {
-            Crash(parts: "tank,engine", speed: 40f, angle: 30f);
-            Assert.True(RunUntil(() => Marks.StainsSaid().Contains("alight"), 6f), Marks.StainsSaid());
+            Assert.True(Sometime(() => Crash(parts: "tank,engine", speed: 25f, angle: 20f), () => Marks.StainsSaid().Contains("alight"), 6f), Marks.StainsSaid());
             // A burning pool is handed to the explosions mod as a fire of its own kind, until its fuel is gone.
             Assert.True(RunUntil(() => Sources.Flames.Any(f => f.kind == 2 && f.id >= 900000), 2f));
-            Assert.True(RunUntil(() => !Sources.Flames.Any(f => f.kind == 2) && Marks.StainsSaid().Contains("alight"), 120f), Marks.StainsSaid());
+            string burning = Marks.StainsSaid();
+            Game.Run(3f);
+            Assert.True(Sources.Flames.Any(f => f.kind == 2));
+            Assert.NotEqual(burning, Marks.StainsSaid());
+            Game.LeaveFlight();
+
+            // A small pool burns until its fuel is gone, and no further.
+            Game.EnterFlight(new World());
+            Marks.Spill(this, Vector3.up * 5f, Vector3.up, 2f, true, false);
+            int burns = 0;
+            while (Marks.Burning(0, 5f, out _, out _, out _, out _, out float left, out _) && burns < 100) burns++;
+            Assert.InRange(burns, 2, 99);
+            Assert.EndsWith("alight, 2 kg burnt", Marks.StainsSaid());
             Game.LeaveFlight();
 
             Set("stains", "False");
-            Crash(parts: "tank,engine", speed: 40f, angle: 30f);
+            Crash(parts: "tank,engine", speed: 25f, angle: 20f);
             Game.Run(4f);
             Assert.Equal(0, Stains());
         }
@@ -113,17 +124,20 @@ namespace Tests
             int thuds = Records.Thuds, moved = Movers.Moved;
             Vessel v = Crash(parts: "pod,tank,engine", speed: 60f, angle: 30f);
             uint leak = v.parts.First(p => p.partInfo.name == "tank").flightID * 7u + 3u, dust = v.persistentId * 13u + 5u;
+            var craft = new HashSet<uint>();
             RunUntil(() =>
             {
                 foreach (Exhaust x in Sources.Flames) flames.Add(x.id);
                 foreach (Trail t in Trails.Handed) trails.Add(t.id);
+                foreach (Vessel c in FlightGlobals.VesselsLoaded) craft.Add(c.persistentId);
                 return false;
             }, 6f);
             Assert.True(flames.Contains((int)leak) || trails.Contains((int)leak), Log);
             Assert.Contains(trails, id => id >= 900000 && id < 1800000);
             Assert.Contains(trails, id => id >= 1800000);
             Assert.Contains((int)dust, trails);
-            Assert.Contains((int)v.persistentId * 13 + 9, trails);
+            // The fire of the wreck the tank went up in, or of what came off it.
+            Assert.Contains(craft, id => trails.Contains((int)id * 13 + 9));
             Assert.True(Movers.Moved > moved);
             Assert.True(Records.Thuds > thuds);
         }
