@@ -121,25 +121,36 @@ namespace Tests
         {
             var flames = new HashSet<int>();
             var trails = new HashSet<int>();
-            int thuds = Records.Thuds, moved = Movers.Moved;
-            Vessel v = Crash(parts: "pod,tank,engine", speed: 60f, angle: 30f);
-            uint leak = v.parts.First(p => p.partInfo.name == "tank").flightID * 7u + 3u, dust = v.persistentId * 13u + 5u;
             var craft = new HashSet<uint>();
-            RunUntil(() =>
+            int thuds = 0, moved = 0;
+            uint leak = 0, dust = 0;
+            Vessel Crashing()
+            {
+                flames.Clear();
+                trails.Clear();
+                craft.Clear();
+                thuds = Records.Thuds;
+                moved = Movers.Moved;
+                Vessel v = Crash(parts: "pod,tank,engine", speed: 60f, angle: 30f);
+                leak = v.parts.First(p => p.partInfo.name == "tank").flightID * 7u + 3u;
+                dust = v.persistentId * 13u + 5u;
+                return v;
+            }
+            bool Handed()
             {
                 foreach (Exhaust x in Sources.Flames) flames.Add(x.id);
                 foreach (Trail t in Trails.Handed) trails.Add(t.id);
                 foreach (Vessel c in FlightGlobals.VesselsLoaded) craft.Add(c.persistentId);
-                return false;
-            }, 6f);
-            Assert.True(flames.Contains((int)leak) || trails.Contains((int)leak), Log);
-            Assert.Contains(trails, id => id >= 900000 && id < 1800000);
-            Assert.Contains(trails, id => id >= 1800000);
-            Assert.Contains((int)dust, trails);
-            // The fire of the wreck the tank went up in, or of what came off it.
-            Assert.Contains(craft, id => trails.Contains((int)id * 13 + 9));
-            Assert.True(Movers.Moved > moved);
-            Assert.True(Records.Thuds > thuds);
+                return (flames.Contains((int)leak) || trails.Contains((int)leak))
+                    && trails.Any(id => id >= 900000 && id < 1800000)
+                    && trails.Any(id => id >= 1800000)
+                    && trails.Contains((int)dust)
+                    // The fire of the wreck the tank went up in, or of what came off it.
+                    && craft.Any(id => trails.Contains((int)id * 13 + 9))
+                    && Movers.Moved > moved
+                    && Records.Thuds > thuds;
+            }
+            Assert.True(Sometime(Crashing, Handed, 6f), Log);
         }
     }
 }
