@@ -14,22 +14,12 @@ public class ConfigNode
     public ConfigNode() : this("") { }
     public ConfigNode(string name) { this.name = name; }
 
-    public int CountValues => values.Count;
-    public int CountNodes => nodes.Count;
-
     // A bool is written True or False, as the game writes it.
     public void AddValue(string key, object value) =>
         values.Add(new KeyValuePair<string, string>(key, Convert.ToString(value, CultureInfo.InvariantCulture)));
 
-    public void SetValue(string key, object value)
-    {
-        values.RemoveAll(v => v.Key == key);
-        AddValue(key, value);
-    }
-
     public string GetValue(string key) => values.FirstOrDefault(v => v.Key == key).Value;
     public string[] GetValues(string key) => values.Where(v => v.Key == key).Select(v => v.Value).ToArray();
-    public bool HasValue(string key) => values.Any(v => v.Key == key);
 
     public ConfigNode AddNode(string key)
     {
@@ -46,7 +36,6 @@ public class ConfigNode
 
     public ConfigNode GetNode(string key) => nodes.FirstOrDefault(n => n.name == key);
     public ConfigNode[] GetNodes(string key) => nodes.Where(n => n.name == key).ToArray();
-    public ConfigNode[] GetNodes() => nodes.ToArray();
 
     public override string ToString()
     {

@@ -174,7 +174,6 @@ public class Part : MonoBehaviour
     public List<AttachNode> attachNodes = new List<AttachNode>();
     public AttachNode srfAttachNode;
     public CollisionEnhancer collisionEnhancer;
-    public bool physicalSignificance = true;
 
     public bool packed => vessel != null && vessel.packed;
 

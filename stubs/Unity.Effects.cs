@@ -128,12 +128,6 @@ namespace UnityEngine
             Array.Copy(from, 0, data, offset, Math.Min(from.Length, data.Length - offset));
             return true;
         }
-
-        public bool GetData(float[] into, int offset)
-        {
-            Array.Copy(data, offset, into, 0, Math.Min(into.Length, data.Length - offset));
-            return true;
-        }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
@@ -172,8 +166,6 @@ namespace UnityEngine
             began += Time.time - pausedAt;
             pausedAt = -1f;
         }
-
-        public void Stop() { began = -1f; pausedAt = -1f; }
     }
 
     public sealed class AudioLowPassFilter : Behaviour

@@ -230,7 +230,6 @@ namespace UnityEngine
 
         public void SetPixels(Color[] px) => pixels = (Color[])px.Clone();
         public void SetPixels32(Color32[] px) => pixels = px.Select(c => (Color)c).ToArray();
-        public Color[] GetPixels() => (Color[])pixels.Clone();
 
         // The second argument drops the copy the processor holds, as Unity does.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)

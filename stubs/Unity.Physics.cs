@@ -243,9 +243,7 @@ namespace UnityEngine
         public Vector3 relativeVelocity;
         public Vector3 impulse;
         public ContactPoint[] contacts;
-        public int contactCount => contacts.Length;
         public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public ContactPoint GetContact(int i) => contacts[i];
     }
 
     public struct JointDrive
@@ -266,16 +264,8 @@ namespace UnityEngine
     public static partial class Physics
     {
         public static Vector3 gravity = Vector3.zero;
-        public const int DefaultRaycastLayers = ~0;
-        static readonly HashSet<(int, int)> ignored = new HashSet<(int, int)>();
-
-        public static bool GetIgnoreLayerCollision(int a, int b) => ignored.Contains((Math.Min(a, b), Math.Max(a, b)));
-
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true)
-        {
-            if (ignore) ignored.Add((Math.Min(a, b), Math.Max(a, b)));
-            else ignored.Remove((Math.Min(a, b), Math.Max(a, b)));
-        }
+        // Every layer meets every other here.
+        public static bool GetIgnoreLayerCollision(int a, int b) => false;
 
         internal static IEnumerable<Collider> Colliders(int mask) =>
             UnityEngine.Object.FindObjectsOfType<Collider>().Where(c => c.enabled && !c.isTrigger && (mask & (1 << c.gameObject.layer)) != 0);

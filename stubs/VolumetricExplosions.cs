@@ -47,8 +47,6 @@ namespace VolumetricExplosions
             Trails.Handed.Clear();
             Asked?.Invoke();
         }
-
-        public static int Listening => Asked?.GetInvocationList().Length ?? 0;
     }
 
     public static class Trails
