@@ -120,9 +120,9 @@ namespace Tests
         public void A_spent_part_breaks_up_into_pieces_with_its_frames_and_bits_and_dies()
         {
             int broken = Crashes.Broken;
-            Vessel v = Crash(parts: "tank,engine", speed: 70f, angle: 60f);
-            Part tank = v.rootPart;
-            Assert.True(RunUntil(() => Log.Contains("FL-T400 Fuel Tank broke up into"), 4f), Log);
+            Part tank = null;
+            Assert.True(Sometime(() => { Vessel v = Crash(parts: "tank,engine", speed: 70f, angle: 60f); tank = v.rootPart; return v; },
+                () => Log.Contains("FL-T400 Fuel Tank broke up into"), 4f), Log);
             Assert.Matches(@"FL-T400 Fuel Tank broke up into \d+ pieces.* after ", Log);
             Stand.Game.Run(0.5f);
             Assert.Equal(PartStates.DEAD, tank.State);

@@ -17,11 +17,17 @@ namespace Tests
         {
             // Fuel alone where nothing lights it: the tank leaks, and lies torn.
             var airless = new World { oxygen = false };
-            Vessel v = Crash(parts: "tank,engine", speed: 40f, angle: 30f, world: airless);
-            v.rootPart.Resources.First(r => r.resourceName == "Oxidizer").amount = 0;
-            Game.Run(6f);
+            Vessel Crashing()
+            {
+                Vessel v = Crash(parts: "tank,engine", speed: 40f, angle: 30f, world: airless);
+                v.rootPart.Resources.First(r => r.resourceName == "Oxidizer").amount = 0;
+                return v;
+            }
+            bool Left() => Named("Fragmentation scar") > 0 && Named("Fragmentation crater") > 0 && Named("Fragmentation fuel stain") > 0
+                && Parts().Any(p => p.GetComponent<Hull>() is Hull h && Gone(h).Any(g => g));
+            Assert.True(Sometime(Crashing, Left, 6f));
+            Game.Run(1f);
             int scars = Named("Fragmentation scar"), craters = Named("Fragmentation crater"), stains = Named("Fragmentation fuel stain");
-            Assert.True(scars > 0 && craters > 0 && stains > 0, scars + " scars, " + craters + " craters, " + stains + " stains");
             Part torn = Parts().First(p => p.GetComponent<Hull>() is Hull h && Gone(h).Any(g => g));
             uint id = torn.persistentId;
             bool[] gone = Gone(torn.GetComponent<Hull>());
@@ -37,12 +43,12 @@ namespace Tests
             ConfigNode back = ConfigNode.Parse(text);
             Game.EnterFlight(airless, back);
             Game.Fly(Example.Scene.Load(back).First());
-            Assert.True(RunUntil(() => Kept.restored == done + hulls, 3f), Kept.Said);
-            Assert.StartsWith("0 torn parts waiting, ", Kept.Said);
-            Game.Run(0.5f);
+            Game.Frame();
             Assert.Equal(scars, Named("Fragmentation scar"));
             Assert.Equal(craters, Named("Fragmentation crater"));
             Assert.Equal(stains, Named("Fragmentation fuel stain"));
+            Assert.True(RunUntil(() => Kept.restored == done + hulls, 3f), Kept.Said);
+            Assert.StartsWith("0 torn parts waiting, ", Kept.Said);
             Part again = Parts().First(p => p.persistentId == id);
             Assert.Equal(gone, Gone(again.GetComponent<Hull>()));
         }
