@@ -73,8 +73,8 @@ namespace Example
             p.rb = g.AddComponent<Rigidbody>();
             p.rb.useGravity = false;
             p.UpdateMass();
-            p.attachNodes.Add(new AttachNode { id = "top", position = Vector3.up * (k.length * 0.5f) });
-            p.attachNodes.Add(new AttachNode { id = "bottom", position = Vector3.down * (k.length * 0.5f) });
+            p.attachNodes.Add(new AttachNode { position = Vector3.up * (k.length * 0.5f) });
+            p.attachNodes.Add(new AttachNode { position = Vector3.down * (k.length * 0.5f) });
             return p;
         }
 

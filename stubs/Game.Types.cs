@@ -2,7 +2,6 @@
 // the game's part (Game.cs) needs to drive them. Parts, craft and bodies hold their figures; the game's part keeps
 // them up to date.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -88,30 +87,7 @@ public class PartResource
     }
 }
 
-public class PartResourceList : IEnumerable<PartResource>
-{
-    readonly List<PartResource> list = new List<PartResource>();
-    public int Count => list.Count;
-    public PartResource this[int i] => list[i];
-    public void Add(PartResource r) => list.Add(r);
-    public IEnumerator<PartResource> GetEnumerator() => list.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => list.GetEnumerator();
-}
-
-public class PartModule : MonoBehaviour
-{
-    public Part part;
-}
-
-public class PartModuleList : IEnumerable<PartModule>
-{
-    readonly List<PartModule> list = new List<PartModule>();
-    public int Count => list.Count;
-    public PartModule this[int i] => list[i];
-    public void Add(PartModule m) => list.Add(m);
-    public IEnumerator<PartModule> GetEnumerator() => list.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => list.GetEnumerator();
-}
+public class PartModule : MonoBehaviour { }
 
 public interface IPartMassModifier
 {
@@ -126,7 +102,6 @@ public class ModuleInventoryPart : PartModule { }
 
 public class AttachNode
 {
-    public string id;
     public Vector3 position;
     public Part attachedPart;
 }
@@ -167,8 +142,8 @@ public class Part : MonoBehaviour
     public float explosionPotential = 0.5f;
     public int CrewCapacity;
     public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
-    public PartResourceList Resources = new PartResourceList();
-    public PartModuleList Modules = new PartModuleList();
+    public List<PartResource> Resources = new List<PartResource>();
+    public List<PartModule> Modules = new List<PartModule>();
     public PartStates State = PartStates.IDLE;
     public PartJoint attachJoint;
     public List<AttachNode> attachNodes = new List<AttachNode>();
@@ -213,7 +188,6 @@ public class Part : MonoBehaviour
         Vessel old = vessel;
         Vessel made = Vessel.Make(old.vesselName + " Debris", this);
         old.Lost(made.parts);
-        GameEvents.onVesselCreate.Fire(made);
     }
 
     public void Die()
@@ -224,7 +198,6 @@ public class Part : MonoBehaviour
         foreach (ProtoCrewMember c in protoModuleCrew) c.rosterStatus = ProtoCrewMember.RosterStatus.Dead;
         State = PartStates.DEAD;
         vessel?.Lost(new List<Part> { this });
-        GameEvents.onPartDie.Fire(this);
         Destroy(gameObject);
     }
 
@@ -274,10 +247,10 @@ public class Vessel : MonoBehaviour
     public Vector3 CoM;
     public Vector3d CoMD, srf_velocity, obt_velocity;
     public double altitude, terrainAltitude, radarAltitude, srfSpeed, staticPressurekPa, totalMass;
-    public int ignoreGForces;
 
     public string GetDisplayName() => vesselName;
-    public void IgnoreGForces(int frames) => ignoreGForces = Math.Max(ignoreGForces, frames);
+    // The game stops reading g-forces for some frames; nothing reads them here.
+    public void IgnoreGForces(int frames) { }
 
     // A new craft of a part and every part below it.
     public static Vessel Make(string name, Part root)
@@ -296,7 +269,6 @@ public class Vessel : MonoBehaviour
             foreach (Part c in p.children) stack.Push(c);
         }
         FlightGlobals.VesselsLoaded.Add(v);
-        FlightGlobals.Vessels.Add(v);
         v.Figures();
         return v;
     }
@@ -309,7 +281,6 @@ public class Vessel : MonoBehaviour
         if (parts.Count > 0 && rootPart != null) return;
         state = State.DEAD;
         FlightGlobals.VesselsLoaded.Remove(this);
-        FlightGlobals.Vessels.Remove(this);
         Destroy(gameObject);
     }
 
@@ -400,14 +371,12 @@ public static class FlightGlobals
     public static Vessel ActiveVessel;
     public static bool ready;
     public static readonly List<Vessel> VesselsLoaded = new List<Vessel>();
-    public static readonly List<Vessel> Vessels = new List<Vessel>();
     public static readonly List<CelestialBody> Bodies = new List<CelestialBody>();
 
     public static CelestialBody GetBodyByName(string name) => Bodies.FirstOrDefault(b => b != null && b.bodyName == name);
 
     public static Vector3d getUpAxis(CelestialBody body, Vector3d p) => body != null ? (p - body.position).normalized : new Vector3d(0, 1, 0);
     public static Vector3d getUpAxis(Vector3d p) => getUpAxis(currentMainBody, p);
-    public static Vector3d getUpAxis() => getUpAxis(ActiveVessel != null ? ActiveVessel.CoMD : Vector3d.zero);
 
     public static Vector3d getGeeForceAtPosition(Vector3d p, CelestialBody body)
     {
@@ -474,10 +443,8 @@ public static class GameEvents
 {
     public static readonly EventData<Part, RaycastHit> OnCollisionEnhancerHit = new EventData<Part, RaycastHit>();
     public static readonly EventData<Vessel> onVesselGoOnRails = new EventData<Vessel>();
-    public static readonly EventData<Vessel> onVesselCreate = new EventData<Vessel>();
     public static readonly EventData<EventReport> onCrash = new EventData<EventReport>();
     public static readonly EventData<EventReport> onCollision = new EventData<EventReport>();
-    public static readonly EventData<Part> onPartDie = new EventData<Part>();
     public static readonly EventVoid onGamePause = new EventVoid();
     public static readonly EventVoid onGameUnpause = new EventVoid();
     public static readonly EventData<GameScenes> onGameSceneLoadRequested = new EventData<GameScenes>();
@@ -524,7 +491,6 @@ public static class AssemblyLoader
     public class LoadedAssembly
     {
         public System.Reflection.Assembly assembly;
-        public string name;
     }
 
     public static readonly List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();

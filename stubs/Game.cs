@@ -92,7 +92,7 @@ namespace Stand
             {
                 if (mods.Contains(a)) continue;
                 mods.Add(a);
-                AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly { assembly = a, name = a.GetName().Name });
+                AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly { assembly = a });
             }
             idle = Math.Min(idle, Busy());
             Make(KSPAddon.Startup.Instantly);
@@ -204,7 +204,6 @@ namespace Stand
             GameEvents.onGameSceneLoadRequested.Fire(GameScenes.SPACECENTER);
             Lifetime.Unload();
             FlightGlobals.VesselsLoaded.Clear();
-            FlightGlobals.Vessels.Clear();
             FlightGlobals.ActiveVessel = null;
             FlightGlobals.currentMainBody = null;
             FlightGlobals.ready = false;

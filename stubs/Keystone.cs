@@ -102,8 +102,7 @@ namespace Keystone
 
     public static class Motion
     {
-        public static readonly List<Transform> Riding = new List<Transform>();
         // The frame does not move here, so riding it keeps the transform where it is.
-        public static void RideWithFrame(Transform t) => Riding.Add(t);
+        public static void RideWithFrame(Transform t) { }
     }
 }
