@@ -54,18 +54,20 @@ namespace Tests
         }
 
         [Fact]
-        public void The_air_slows_a_falling_piece()
+        public void The_air_and_the_sea_slow_a_falling_piece()
         {
-            float Fallen(bool air)
+            float Fallen(World world, float from)
             {
-                Game.EnterFlight(new World { atmosphere = air });
-                Piece p = Loose(Vector3.up * 500f, Vector3.down * 80f);
-                Game.Run(1f);
+                Game.EnterFlight(world);
+                Piece p = Loose(Vector3.up * from, Vector3.down * 80f);
+                Game.Run(0.5f);
                 float speed = p.rb.velocity.magnitude;
                 Game.LeaveFlight();
                 return speed;
             }
-            Assert.True(Fallen(true) < Fallen(false) - 5f);
+            float vacuum = Fallen(new World { atmosphere = false, ocean = false, floor = -1000 }, 500f);
+            Assert.True(Fallen(new World { ocean = false, floor = -1000 }, 500f) < vacuum - 5f);
+            Assert.True(Fallen(new World { atmosphere = false, floor = -1000 }, -10f) < vacuum / 4f);
         }
 
         static int Sparks() => Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == "Fragmentation sparks").Sum(p => p.Emitted.Count);
