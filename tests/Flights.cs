@@ -52,6 +52,9 @@ namespace Tests
 
         protected static Hits HitsOf(Part p) => p.GetComponent<Hits>();
 
+        // The particles a system of that name holds, and those it was given to throw.
+        protected static int Particles(string name) => UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == name).Sum(p => p.particleCount + p.Emitted.Count);
+
         protected static int Named(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => g.name == name);
 
         // Crashes the craft again, each time with another seed and parts made anew (so their skins are cut otherwise), until

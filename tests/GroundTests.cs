@@ -83,15 +83,13 @@ namespace Tests
             Assert.True(RunUntil(() => Log.Contains("is left as it lies"), 30f), Log);
             float slid = Slid(Log);
             Assert.True(Named("Fragmentation scar") > 0);
-            Assert.True(Particles("Fragmentation bits Clod") > 0, Log + string.Join(",", Object.FindObjectsOfType<ParticleSystem>().Select(p => p.name + p.particleCount)));
+            Assert.True(Particles("Fragmentation bits Clod") > 0);
             Assert.True(HitsOf(engine).groundWork > 0f && HitsOf(engine).damage > 0f);
             Stand.Game.LeaveFlight();
 
             Set("slide", "3");
             Assert.True(Slide() > slid * 1.3f);
         }
-
-        static int Particles(string name) => Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == name).Sum(p => p.particleCount + p.Emitted.Count);
 
         [Fact]
         public void Paving_throws_sparks_from_steel_and_ends_the_slide_otherwise_than_soil()

@@ -70,15 +70,13 @@ namespace Tests
             Assert.True(Fallen(new World { atmosphere = false, floor = -1000 }, -10f) < vacuum / 4f);
         }
 
-        static int Sparks() => Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == "Fragmentation sparks").Sum(p => p.Emitted.Count);
-
         [Fact]
         public void Bits_earth_and_sparks_are_thrown_as_their_settings_count_and_none_at_nought()
         {
             Crash("runway", "pod,tank,engine", 60f, 30f);
             Game.Run(4f);
             Assert.True(Bits.Count > 13);
-            Assert.True(Sparks() > 1);
+            Assert.True(Particles("Fragmentation sparks") > 1);
             Game.LeaveFlight();
             Set("bits", "0");
             Set("earth", "0");
@@ -87,7 +85,7 @@ namespace Tests
             Game.Run(4f);
             // Only the few thrown out of sight to make them ready ahead.
             Assert.True(Bits.Count <= 13);
-            Assert.True(Sparks() <= 1);
+            Assert.True(Particles("Fragmentation sparks") <= 1);
         }
 
         [Fact]
