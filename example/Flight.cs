@@ -11,7 +11,7 @@ namespace Example
     /// </summary>
     public static class Flight
     {
-        // How long a flight runs before the craft is let go.
+        // How long a flight runs, at the least, before the craft is let go.
         public const float Settle = 3f;
 
         public static World WorldFor(string ground)
@@ -52,6 +52,11 @@ namespace Example
             // Held where it is while the flight settles, as launch clamps would, then let go.
             foreach (Part p in craft.parts) p.rb.isKinematic = true;
             Game.Run(Settle);
+            // A craft in the game has long settled before it crashes: the work the mod handed to other threads (skins
+            // cut, sounds made) is done by then, and a frame more takes it up. At most a minute of real time is waited.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!Game.Idle && clock.Elapsed.TotalSeconds < 60) Game.Frame();
+            Game.Frame();
             foreach (Part p in craft.parts)
             {
                 p.rb.isKinematic = false;

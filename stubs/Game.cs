@@ -80,7 +80,7 @@ namespace Stand
         static readonly HashSet<Type> madeOnce = new HashSet<Type>();
         public static bool Paused { get; private set; }
         // Work the mod hands to other threads gets real time to run in, up to a frame's worth each frame, as it
-        // would in the game: what runs on other threads at the start is not counted.
+        // would in the game: the fewest threads ever seen at work, from the start on, are not counted.
         public static float Pace = 0.02f;
         static int idle = int.MaxValue;
         static readonly PropertyInfo pending = typeof(ThreadPool).GetProperty("PendingWorkItemCount", BindingFlags.Public | BindingFlags.Static);
@@ -99,6 +99,17 @@ namespace Stand
             Lifetime.Sweep();
         }
 
+        // Whether the work the mods handed to other threads is done.
+        public static bool Idle
+        {
+            get
+            {
+                int busy = Busy();
+                idle = Math.Min(idle, busy);
+                return busy <= idle;
+            }
+        }
+
         static int Busy()
         {
             ThreadPool.GetMaxThreads(out int most, out _);
@@ -109,7 +120,7 @@ namespace Stand
         static void Wait()
         {
             var clock = Stopwatch.StartNew();
-            while (Busy() > idle && clock.Elapsed.TotalSeconds < Pace) Thread.Sleep(1);
+            while (!Idle && clock.Elapsed.TotalSeconds < Pace) Thread.Sleep(1);
         }
 
         static void Make(KSPAddon.Startup when)

@@ -16,11 +16,19 @@ namespace Tests
         [Fact]
         public void A_split_tank_leaks_and_drains_and_with_fires_off_nothing_leaks()
         {
-            int split = Crashes.Split;
-            Vessel v = Crash(parts: "tank,engine", speed: 40f, angle: 30f);
-            Part tank = v.rootPart;
-            double full = Held(tank);
-            Assert.True(RunUntil(() => Log.Contains("FL-T400 Fuel Tank split and is leaking ("), 4f), Log);
+            int split = 0;
+            Part tank = null;
+            double full = 0;
+            Vessel Crashing()
+            {
+                split = Crashes.Split;
+                Vessel v = Crash(parts: "tank,engine", speed: 40f, angle: 30f);
+                tank = v.rootPart;
+                full = Held(tank);
+                return v;
+            }
+            // Whether the tank splits rather than breaks up is chance.
+            Assert.True(Sometime(Crashing, () => Log.Contains("FL-T400 Fuel Tank split and is leaking ("), 4f), Log);
             Assert.Equal(split + 1, Crashes.Split);
             Game.Run(0.1f);
             Assert.True(tank.State == PartStates.DEAD || Held(tank) < full);
@@ -35,11 +43,18 @@ namespace Tests
         [Fact]
         public void A_lit_leak_goes_up_and_shoves_what_is_near()
         {
-            int burst = Crashes.Burst;
-            Vessel v = Crash(parts: "tank,engine", speed: 40f, angle: 30f);
-            Part tank = v.rootPart;
-            int explosions = FXMonger.Explosions.Count;
-            Assert.True(RunUntil(() => Log.Contains("FL-T400 Fuel Tank went up ("), 6f), Log);
+            int burst = 0, explosions = 0;
+            Part tank = null;
+            Vessel Crashing()
+            {
+                burst = Crashes.Burst;
+                Vessel v = Crash(parts: "tank,engine", speed: 40f, angle: 30f);
+                tank = v.rootPart;
+                explosions = FXMonger.Explosions.Count;
+                return v;
+            }
+            // Whether the tank splits, whether its leak lights, and whether it goes up alone or as it breaks up is chance.
+            Assert.True(Sometime(Crashing, () => Log.Contains("FL-T400 Fuel Tank went up ("), 6f), Log);
             Assert.Equal(burst + 1, Crashes.Burst);
             Assert.True(FXMonger.Explosions.Count > explosions);
             Assert.Contains(GameEvents.onCrash.Fired, e => e.origin == tank);
@@ -51,11 +66,15 @@ namespace Tests
         [Fact]
         public void An_unlit_leak_stops_where_nothing_catches()
         {
-            var airless = new World { oxygen = false };
-            Vessel v = Crash(parts: "tank,engine", speed: 40f, angle: 30f, world: airless);
-            // Fuel alone, with nothing to light it.
-            v.rootPart.Resources.First(r => r.resourceName == "Oxidizer").amount = 0;
-            Assert.True(RunUntil(() => Log.Contains("has stopped leaking: nothing caught"), 12f), Log);
+            Vessel Airless()
+            {
+                Vessel v = Crash(parts: "tank,engine", speed: 40f, angle: 30f, world: new World { oxygen = false });
+                // Fuel alone, with nothing to light it.
+                v.rootPart.Resources.First(r => r.resourceName == "Oxidizer").amount = 0;
+                return v;
+            }
+            // Whether the tank splits rather than breaks up is chance.
+            Assert.True(Sometime(Airless, () => Log.Contains("has stopped leaking: nothing caught"), 12f), Log);
             Assert.DoesNotContain("went up", Log);
         }
 
@@ -71,9 +90,14 @@ namespace Tests
         // An unlit leak of fuel alone, which runs for some seconds: the stain it has laid by then.
         (float kg, float across) Leaking(string ground)
         {
-            Vessel v = Crash(ground, "tank,engine", 25f, 20f, world: new World { oxygen = false, runway = ground == "runway" ? 600f : 0f });
-            v.rootPart.Resources.First(r => r.resourceName == "Oxidizer").amount = 0;
-            Assert.True(RunUntil(() => Stains() > 0, 4f), Log);
+            Vessel Spilling()
+            {
+                Vessel v = Crash(ground, "tank,engine", 25f, 20f, world: new World { oxygen = false, runway = ground == "runway" ? 600f : 0f });
+                v.rootPart.Resources.First(r => r.resourceName == "Oxidizer").amount = 0;
+                return v;
+            }
+            // Whether the tank splits rather than breaks up is chance.
+            Assert.True(Sometime(Spilling, () => Stains() > 0, 4f), Log);
             (float kg, float across) first = Stain();
             Game.Run(2f);
             Assert.True(Stain().kg > first.kg && Stain().across > first.across, Log + Marks.StainsSaid() + first);
