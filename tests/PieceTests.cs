@@ -23,7 +23,9 @@ namespace Tests
             List<Piece> made = Piece.All.ToList();
             Assert.All(made, p => Assert.InRange(p.life, 12f, 18f));
             Assert.True(RunUntil(() => made.Any(p => p.resting), 15f));
-            Assert.True(RunUntil(() => made.All(p => !Piece.All.Contains(p)), 15f));
+            // A piece lasts at most 1.2 of lasts and then fades for 1.5 s, so 20 s past the first
+            // rest is past the end of the longest-lived piece taken in made.
+            Assert.True(RunUntil(() => made.All(p => !Piece.All.Contains(p)), 20f));
             Piece again = Piece.Make(made[0].mesh ?? new Mesh(), new Material[0], null, Vector3.up * 20f, Quaternion.identity, Vector3.zero, Vector3.zero, 0.01f, 0.1f, 0f, 0f, 0, false, null);
             Assert.Contains(again, made);
         }
