@@ -1080,6 +1080,14 @@ namespace Fragmentation
                 GameEvents.onFloatingOriginShift.Remove(new EventData<Vector3d, Vector3d>.OnEvent(ears.Shifted));
                 hooked = false;
             }
+            // Ready makes the meshes and materials anew for each set of systems, so they go with it.
+            if (systems != null) foreach (var ps in systems)
+            {
+                var rend = ps != null ? ps.GetComponent<ParticleSystemRenderer>() : null;
+                if (rend == null) continue;
+                if (rend.sharedMaterial != null) UnityEngine.Object.Destroy(rend.sharedMaterial);
+                if (rend.mesh != null) UnityEngine.Object.Destroy(rend.mesh);
+            }
             if (root != null) UnityEngine.Object.Destroy(root);
             root = null;
             systems = null;

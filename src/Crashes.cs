@@ -139,7 +139,7 @@ namespace Fragmentation
 			if (v == null) yield break;
 			long w0 = System.Diagnostics.Stopwatch.GetTimestamp();
 			try { if (hooked) Feed.Warm(v.CoM + (Vector3)FlightGlobals.getUpAxis(v.mainBody, v.CoMD) * 300f); }
-			catch (Exception) { yield break; }
+			catch (Exception e) { Frag.Log("could not warm the explosions mod: " + e.Message); }
 			try { Hull.Inside(); Marks.Prepare(v.CoM); Bits.Prepare(); Sparks.Prepare(); Sounds.Prepare(); Paints.Warm(v); }
 			catch (Exception e) { Frag.Log("could not make ready: " + e.Message); }
 			try { Ground.Prepare(v.CoM); }
@@ -207,7 +207,9 @@ namespace Fragmentation
 		{
 			GameEvents.OnCollisionEnhancerHit.Remove(Punched);
 			GameEvents.onVesselGoOnRails.Remove(OnRails);
-			if (hooked) try { Feed.Unhook(Asked); } catch (Exception) { }
+			// Unhooked wherever the mod is there: hooked is cleared once a pool's fire could not be fed,
+			// while Asked is still hooked.
+			if (Installed()) try { Feed.Unhook(Asked); } catch (Exception) { }
 			// Disarms every Hits in the scene, removes the components, and clears the collider
 			// map.
 			DisarmAll(true);

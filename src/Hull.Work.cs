@@ -37,9 +37,9 @@ namespace Fragmentation
                     firstsWaiting = firstsWanted; firstsWanted = 0;
                     budgetMs = Mathf.Min(budgetMs + BudgetMs, 9f);
                 }
-                if (!built) firstsWanted++;
-                // one rebuild a frame; first rebuilds that waited go before the others
-                if (rebuildsNow >= 1 || (built && (firstsWaiting > 0 || budgetMs <= 0f))) return;
+                // one rebuild a frame; first rebuilds that waited go before the others. Only a first
+                // rebuild refused here is counted as waiting for the next frame.
+                if (rebuildsNow >= 1 || (built && (firstsWaiting > 0 || budgetMs <= 0f))) { if (!built) firstsWanted++; return; }
                 rebuildsNow++;
                 if (!built && firstsWaiting > 0) firstsWaiting--;
                 bool first = !built;

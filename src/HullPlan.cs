@@ -91,9 +91,9 @@ namespace Fragmentation
             Matrix4x4 world = part.transform.worldToLocalMatrix;
             for (int f = 0; f < filters.Count; f++)
             {
-                // Each mesh is keyed by instance id, position to the centimetre, and x and y scale
-                // in hundredths. A position of 0.123 becomes 12, so two parts that differ by less
-                // than that share one plan.
+                // Each mesh is keyed by instance id, position to the centimetre, and its turn and
+                // scale in hundredths. A position of 0.123 becomes 12, so two parts that differ by
+                // less than that share one plan.
                 Matrix4x4 m = world * filters[f].transform.localToWorldMatrix;
                 key.Append('|')
                    .Append(filters[f].sharedMesh.GetInstanceID()).Append(':')
@@ -102,6 +102,8 @@ namespace Fragmentation
                    .Append(Mathf.RoundToInt(m.m23 * 100f)).Append(',')
                    .Append(Mathf.RoundToInt(m.m00 * 100f)).Append(',')
                    .Append(Mathf.RoundToInt(m.m11 * 100f));
+                foreach (float turned in new[] { m.m01, m.m02, m.m10, m.m12, m.m20, m.m21, m.m22 })
+                    key.Append(',').Append(Mathf.RoundToInt(turned * 100f));
             }
             return key.ToString();
         }
@@ -137,7 +139,7 @@ namespace Fragmentation
                 if (!plan.Gather(part, filters))
                 {
                     plan.failed = true;
-                    Failed++;
+                    System.Threading.Interlocked.Increment(ref Failed);
                     return plan;
                 }
             }
@@ -145,7 +147,7 @@ namespace Fragmentation
             {
                 plan.failed = true;
                 plan.problem = f.Message;
-                Failed++;
+                System.Threading.Interlocked.Increment(ref Failed);
                 return plan;
             }
 
@@ -157,7 +159,7 @@ namespace Fragmentation
                 {
                     plan.problem = e.GetType().Name + ": " + e.Message;
                     plan.failed = true;
-                    Failed++;
+                    System.Threading.Interlocked.Increment(ref Failed);
                 }
             });
             return plan;
@@ -281,6 +283,8 @@ namespace Fragmentation
             foreach (Raw r in raws)
             {
                 Matrix4x4 m = r.m;
+                // Normals go by the inverse transpose, so they stay square to faces a scale stretches.
+                Matrix4x4 normalsBy = m.inverse.transpose;
                 Vector3[] rp = r.p, rn = r.n;
                 Vector2[] ruv = r.uv;
                 Vector4[] rt = r.t;
@@ -298,7 +302,7 @@ namespace Fragmentation
                         {
                             int i = tris[k + v];
                             gp.Add(m.MultiplyPoint3x4(rp[i]));
-                            Vector3 nn = rn != null ? m.MultiplyVector(rn[i]) : Vector3.up;
+                            Vector3 nn = rn != null ? normalsBy.MultiplyVector(rn[i]) : Vector3.up;
                             gn.Add(nn.sqrMagnitude > 1e-12f ? nn.normalized : Vector3.up);
                             guv.Add(ruv != null ? ruv[i] : Vector2.zero);
                             if (rt != null)
@@ -676,7 +680,7 @@ namespace Fragmentation
             }
 
             tookMs = (float)clock.Elapsed.TotalMilliseconds;
-            Built++;
+            System.Threading.Interlocked.Increment(ref Built);
             // Set last, after every array and cell is filled in, so a caller that sees ready never
             // sees half a plan.
             ready = true;

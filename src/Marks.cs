@@ -575,10 +575,11 @@ namespace Fragmentation
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = true;
             craters.Add(go);
-            // The oldest crater goes when there are too many.
+            // The oldest crater goes when there are too many, with its bowl and its slide.
             if (craters.Count > 16)
             {
-                if (craters[0] != null) Object.Destroy(craters[0]);
+                if (craters[0] != null) DestroyCrater(craters[0]);
+                craterShallow.Remove(craters[0]);
                 craters.RemoveAt(0);
             }
             Clods(p, n, velocity, R);
@@ -1214,7 +1215,7 @@ namespace Fragmentation
             open.Clear();
             foreach (var c in craters)
             {
-                if (c != null) Object.Destroy(c);
+                if (c != null) DestroyCrater(c);
             }
             craters.Clear();
             craterShallow.Clear();
@@ -1228,6 +1229,16 @@ namespace Fragmentation
             if (root != null) Object.Destroy(root);
             root = null;
             body = null;
+        }
+
+        /// <summary>
+        /// Destroys a crater and the bowl mesh Bowl made for it, where it was made yet.
+        /// </summary>
+        private static void DestroyCrater(GameObject crater)
+        {
+            var bowl = crater.GetComponent<MeshFilter>().sharedMesh;
+            if (bowl != null) Object.Destroy(bowl);
+            Object.Destroy(crater);
         }
 
         public static int Count

@@ -176,8 +176,14 @@ namespace Fragmentation
             if (piece.mesh != null && piece.mesh != mesh) UnityEngine.Object.Destroy(piece.mesh);
             piece.filter.sharedMesh = mesh;
             piece.drawn.sharedMaterials = painted;
-            // Clears the tint and heat left over from the piece's last use.
+            // Clears the tint and heat left over from the piece's last use, on the renderer and on
+            // each of the materials it had then.
             piece.drawn.SetPropertyBlock(null);
+            if (piece.block != null)
+            {
+                piece.block.Clear();
+                for (int i = 0; i < piece.materials; i++) piece.drawn.SetPropertyBlock(piece.block, i);
+            }
             piece.drawn.shadowCastingMode = mesh.bounds.extents.magnitude >= ShadowsFrom
                 ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.Off;
 

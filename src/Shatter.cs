@@ -116,6 +116,8 @@ namespace Fragmentation
                 }
 
                 Matrix4x4 tf = filter.transform.localToWorldMatrix;
+                // Normals go by the inverse transpose, so they stay square to faces a scale stretches.
+                Matrix4x4 normalsBy = tf.inverse.transpose;
 
                 for (int sub = 0; sub < src.subs.Length; sub++)
                 {
@@ -151,7 +153,7 @@ namespace Fragmentation
                             s.p.Add(p);
                             // Directions ignore translation, and the tangent's w handedness is
                             // kept as it is.
-                            s.n.Add(src.n != null ? tf.MultiplyVector(src.n[vi]).normalized : Vector3.up);
+                            s.n.Add(src.n != null ? normalsBy.MultiplyVector(src.n[vi]).normalized : Vector3.up);
                             s.uv.Add(src.uv != null ? src.uv[vi] : Vector2.zero);
 
                             if (src.t != null)

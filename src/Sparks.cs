@@ -150,7 +150,12 @@ namespace Fragmentation {
       // Unregister before the object goes away.
       if (system != null)
         try { FloatingOrigin.UnregisterParticleSystem(system); } catch { }
-      if (holder != null) Object.Destroy(holder);
+      if (holder != null) {
+        // Ready makes the material anew for each system, so it goes with the system.
+        var m = holder.GetComponent<ParticleSystemRenderer>().sharedMaterial;
+        if (m != null) Object.Destroy(m);
+        Object.Destroy(holder);
+      }
       system = null; holder = null;
     }
   }

@@ -143,11 +143,8 @@ namespace UnityEngine
             blocks[index] = b;
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock from)
-        {
-            blocks.Clear();
-            if (from != null) SetPropertyBlock(from, 0);
-        }
+        // The renderer's own block lies apart from its materials' blocks, so null clears none of those; nothing reads it.
+        public void SetPropertyBlock(MaterialPropertyBlock from) { }
     }
 
     public class MeshRenderer : Renderer { }
@@ -199,6 +196,7 @@ namespace UnityEngine
     {
         readonly Dictionary<int, Color> colours = new Dictionary<int, Color>();
         public void Clear() => colours.Clear();
+        public bool isEmpty => colours.Count == 0;
         public void SetColor(int id, Color c) => colours[id] = c;
         public Color GetColor(int id) => colours.TryGetValue(id, out Color c) ? c : Color.white;
         internal void CopyFrom(MaterialPropertyBlock b) { foreach (var kv in b.colours) colours[kv.Key] = kv.Value; }

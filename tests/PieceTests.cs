@@ -30,12 +30,32 @@ namespace Tests
             Assert.Contains(again, made);
         }
 
-        static Piece Loose(Vector3 at, Vector3 velocity)
+        static Piece Loose(Vector3 at, Vector3 velocity, Material[] painted = null, Color[] tints = null, float heat = 0f)
         {
             var mesh = new Mesh();
             mesh.vertices = new[] { new Vector3(-0.2f, 0, -0.2f), new Vector3(0.2f, 0, -0.2f), new Vector3(0, 0.05f, 0.2f), new Vector3(0, 0.1f, 0) };
             mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
-            return Piece.Make(mesh, new Material[0], null, at, Quaternion.identity, velocity, Vector3.zero, 0.01f, 0.1f, 0f, 0f, 0, false, null);
+            return Piece.Make(mesh, painted ?? new Material[0], tints, at, Quaternion.identity, velocity, Vector3.zero, 0.01f, 0.1f, heat, 0f, 0, false, null);
+        }
+
+        [Fact]
+        public void A_piece_used_again_shows_none_of_the_heat_or_tint_of_its_last_use()
+        {
+            Game.EnterFlight(new World());
+            var painted = new[] { new Material(Shader.Find("KSP/Diffuse")) };
+            Piece.MostOverride = 0;
+            try
+            {
+                // Past the most it fades at once, so it is put away still hot.
+                Piece hot = Loose(Vector3.up * 50f, Vector3.zero, painted, new[] { new Color(1f, 0f, 0f, 1f) }, 1f);
+                Assert.True(RunUntil(() => !Piece.All.Contains(hot), 3f));
+                Piece again = Loose(Vector3.up * 50f, Vector3.zero, painted);
+                Assert.Same(hot, again);
+                var block = new MaterialPropertyBlock();
+                again.drawn.GetPropertyBlock(block, 0);
+                Assert.True(block.isEmpty);
+            }
+            finally { Piece.MostOverride = -1; }
         }
 
         [Fact]
