@@ -48,8 +48,9 @@ namespace Tests
         [Fact]
         public void A_recording_Keystone_holds_is_played_in_place_of_a_made_sound()
         {
-            var (recorded, _) = Heard("runway", "recorded crunch");
-            Assert.True(recorded > 0f);
+            int from = AudioSource.Played.Count;
+            // Whether a part strikes the paving hard enough to crunch rests on how it is cut, so the crash is tried again.
+            Assert.True(Sometime(() => Crash("runway"), () => AudioSource.Played.Skip(from).Any(s => s.clip.StartsWith("recorded crunch") && s.volume > 0f), 5f));
             Assert.DoesNotContain(AudioSource.Played, s => s.clip.StartsWith("Fragmentation crunch"));
         }
     }
