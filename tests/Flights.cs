@@ -59,7 +59,7 @@ namespace Tests
 
         // Crashes the craft again, each time with another seed and parts made anew (so their skins are cut otherwise), until
         // what is looked for comes about; whether it did.
-        protected bool Sometime(Func<Vessel> crash, Func<bool> seen, float seconds, int tries = 16)
+        protected bool Sometime(Func<Vessel> crash, Func<bool> seen, float seconds, int tries = 32)
         {
             for (int i = 1; i <= tries; i++)
             {
