@@ -8,14 +8,14 @@ namespace Tests
 {
     public class SoundTests : Flights
     {
-        // The loudest sound of a kind played in a crash, and how many sounds were played.
-        (float loudest, int played) Heard(string ground = "soil", string kind = "Fragmentation thud")
+        // The loudest thud played in a crash on soil, and how many sounds were played.
+        (float loudest, int played) Heard()
         {
             int from = AudioSource.Played.Count;
-            Crash(ground, "pod,tank,engine", 60f, 30f);
+            Crash("soil", "pod,tank,engine", 60f, 30f);
             Game.Run(5f);
             var played = AudioSource.Played.Skip(from).ToList();
-            return (played.Where(s => s.clip.StartsWith(kind)).Select(s => s.volume).DefaultIfEmpty(0f).Max(), played.Count);
+            return (played.Where(s => s.clip.StartsWith("Fragmentation thud")).Select(s => s.volume).DefaultIfEmpty(0f).Max(), played.Count);
         }
 
         [Fact]
