@@ -190,7 +190,7 @@ namespace Fragmentation
 				g.AddComponent<MeshFilter>().sharedMesh = mesh;
 				g.AddComponent<MeshRenderer>().sharedMaterial = materials[m];
 			}
-			for (int k = 0; k < 13; k++) Bits.Emit(eye.position + eye.forward * 60, Vector3.zero, 0f, 1, 0.0005f, 0.0005f, (Bits.Kind)k, 0f, 0f, 0f, -1f);
+			for (int k = 0; k < Bits.Kinds; k++) Bits.Emit(eye.position + eye.forward * 60, Vector3.zero, 0f, 1, 0.0005f, 0.0005f, (Bits.Kind)k, 0f, 0f, 0f, -1f);
 			Sparks.Emit(eye.position + eye.forward * 600, Vector3.zero, Vector3.up, 1);
 			return holder;
 		}
@@ -556,7 +556,7 @@ namespace Fragmentation
 			{
 				Note("could not take " + Name(h) + "'s skin: " + e.Message);
 				// A null plan means the skin is not tried again.
-				h.plan = null; // try no longer
+				h.plan = null;
 			}
 			if (h.hull == null && !h.hullMissed)
 			{
@@ -1390,7 +1390,7 @@ namespace Fragmentation
 					int n = (int)sparks + (Random.value < sparks - (int)sparks ? 1 : 0);
 					if (n > 0) Sparks.Emit(point + up * 0.05f, skid, up, Mathf.Min(n, 8));
 					if (solid && Random.value < skidSpeed * dt * 0.12f)
-						Bits.Emit(point + up * 0.1f, skid * Random.Range(0.3f, 0.7f) + up * Random.Range(1f, 4f), 3f, Random.Range(1, 3), 0.015f, 0.07f, (Bits.Kind)(Random.value < 0.3f ? 4 : 0), 0f, 0.05f, 0f, Bits.Grip(here, h.paved));
+						Bits.Emit(point + up * 0.1f, skid * Random.Range(0.3f, 0.7f) + up * Random.Range(1f, 4f), 3f, Random.Range(1, 3), 0.015f, 0.07f, Random.value < 0.3f ? Bits.Kind.Bolt : Bits.Kind.Metal, 0f, 0.05f, 0f, Bits.Grip(here, h.paved));
 				}
 			}
 			if (dt > 0f) Sounds.Slide(w, at, Mathf.Max(speed, driftSpeed), work / dt, paved * 2 > count || feel.Hard, steelWork / dt);
@@ -1794,7 +1794,7 @@ namespace Fragmentation
 				// Flame height follows the pool's size and is kept between 1.5 and 40 m. A size of
 				// 2 gives about 8.5 m.
 				float height = Mathf.Clamp(0.235f * Mathf.Pow(heat, 0.4f) - 2.04f * size, 1.5f, 40f);
-				try { Feed.Burn(id, at + up * 0.1f, up, Vector3d.zero, Mathf.Max(0.3f, 0.85f * size), height, 1f, Mathf.Clamp01(burnt / 50f + 0.3f), 0.04f, 0.3f, 12f + 2f * Mathf.Min(size, 14f), 0, 1f, with, 2); }
+				try { Feed.Burn(id, at + up * 0.1f, up, Vector3d.zero, Mathf.Max(0.3f, 0.85f * size), height, 1f, Mathf.Clamp01(burnt / 50f + 0.3f), 0.04f, 0.3f, 12f + 2f * Mathf.Min(size, 14f), 0, 1f, with, Feed.Burning); }
 				catch (Exception) { hooked = false; break; }
 			}
 		}
@@ -2343,7 +2343,7 @@ namespace Fragmentation
 						thrown = (velocity - groundV) * Random.Range(0.1f, 0.45f) + groundV + up * 2f;
 						spread = 2.5f;
 						heat = fuelled || hull.Burnt(cell) ? 0.25f : 0.07f;
-						kind = (Bits.Kind)(Random.value < 0.45f ? 1 : 0);
+						kind = Random.value < 0.45f ? Bits.Kind.Paint : Bits.Kind.Metal;
 						break;
 					case Torn.Blown:
 						count = Mathf.Clamp(Mathf.RoundToInt(c.area * 16f), 2, 10);
@@ -2361,8 +2361,8 @@ namespace Fragmentation
 						}
 						burning = 0.35f;
 						heat = 0.5f;
-						if (Bits.TestPaint == 1f) kind = (Bits.Kind)(Random.value < 0.5f ? 2 : 0);
-						else { float roll = Random.value; kind = (Bits.Kind)(roll < 0.4f ? 2 : roll < 0.7f ? 1 : 0); }
+						if (Bits.TestPaint == 1f) kind = Random.value < 0.5f ? Bits.Kind.Burnt : Bits.Kind.Metal;
+						else { float roll = Random.value; kind = roll < 0.4f ? Bits.Kind.Burnt : roll < 0.7f ? Bits.Kind.Paint : Bits.Kind.Metal; }
 						break;
 					case Torn.Crushed:
 						count = Mathf.Clamp(Mathf.RoundToInt(c.area * 12f), 1, 7);
@@ -2371,7 +2371,7 @@ namespace Fragmentation
 						spread = 4f;
 						heat = fuelled ? 0.2f : 0.07f;
 						burning = spawnBurning * 0.3f;
-						kind = (Bits.Kind)(Random.value < 0.4f ? 1 : 0);
+						kind = Random.value < 0.4f ? Bits.Kind.Paint : Bits.Kind.Metal;
 						break;
 					default:
 						count = Mathf.Clamp(Mathf.RoundToInt(c.area * 10f), 1, 6);
@@ -2379,8 +2379,8 @@ namespace Fragmentation
 						spread = 3f + 4f * spawnViolence;
 						heat = spawnHeat > 0f ? 0.4f : 0.07f;
 						burning = spawnBurning * 0.4f;
-						if (Bits.TestPaint == 1f) kind = (Bits.Kind)(spawnHeat > 0f && Random.value < 0.5f ? 2 : 0);
-						else { float roll = Random.value; kind = (Bits.Kind)(spawnHeat > 0f && roll < 0.45f ? 2 : roll < (spawnHeat > 0f ? 0.7f : 0.45f) ? 1 : 0); }
+						if (Bits.TestPaint == 1f) kind = spawnHeat > 0f && Random.value < 0.5f ? Bits.Kind.Burnt : Bits.Kind.Metal;
+						else { float roll = Random.value; kind = spawnHeat > 0f && roll < 0.45f ? Bits.Kind.Burnt : roll < (spawnHeat > 0f ? 0.7f : 0.45f) ? Bits.Kind.Paint : Bits.Kind.Metal; }
 						break;
 				}
 				Color skinColour;
@@ -3012,7 +3012,7 @@ namespace Fragmentation
 			else spin = Random.onUnitSphere * (why == Torn.Cut ? Random.Range(0.2f, 1.5f) : Random.Range(2f, 9f) * (0.6f + 0.4f * spawnViolence));
 			float heat = spawnHeat > 0f ? Random.Range(0.15f, 0.5f) * spawnHeat : 0f;
 			float burns = Random.value < spawnBurning ? Random.Range(3f, 10f) : 0f;
-			Piece piece = Piece.Make(mesh, materials, colours, at, turn, velocity + basis, spin, mass, area, heat, burns, tint, tint == 1, h.part, Solid(h) ? 7.8f : 2.7f);
+			Piece piece = Piece.Make(mesh, materials, colours, at, turn, velocity + basis, spin, mass, area, heat, burns, tint, tint == 1, h.part, Solid(h) ? Piece.Steel : Piece.Aluminium);
 			Made++;
 			callPieces.Add(piece);
 			callBasis.Add(basis);
@@ -3178,7 +3178,7 @@ namespace Fragmentation
 						// the craft's persistentId and differ by 4, so one craft's fire and dust
 						// never share an id. Piece trails start at 900000 and bit trails at
 						// 1800000.
-						Feed.Burn((int)(p.flightID * 7u + 3u), at + dir * 0.2f, rising, velocity, size, 2.5f + 6f * size, flow, air ? 0.35f * flow : 0f, leak.shade, leak.warm, 11f, leak.tint, 0.75f * flow, v.transform, 1);
+						Feed.Burn((int)(p.flightID * 7u + 3u), at + dir * 0.2f, rising, velocity, size, 2.5f + 6f * size, flow, air ? 0.35f * flow : 0f, leak.shade, leak.warm, 11f, leak.tint, 0.75f * flow, v.transform, Feed.Jet);
 					}
 					else if (!noTrails)
 					{
@@ -3211,7 +3211,7 @@ namespace Fragmentation
 						// m/s.
 						Vector3 lean = (up + (windSpeed > 0.5f ? wind / windSpeed * Mathf.Min(1.5f, windSpeed / 15f) : Vector3.zero)).normalized;
 						riding.Add(v);
-						Feed.Burn((int)v.persistentId * 13 + 9, at, lean, velocity, size, size * 4.5f, 0.35f * strength, 0.75f * strength, 0.05f, 0.3f, 16f, 0, 0.8f * strength, v.transform, 2);
+						Feed.Burn((int)v.persistentId * 13 + 9, at, lean, velocity, size, size * 4.5f, 0.35f * strength, 0.75f * strength, 0.05f, 0.3f, 16f, 0, 0.8f * strength, v.transform, Feed.Burning);
 					}
 					else if (!noTrails)
 					{

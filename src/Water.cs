@@ -8,7 +8,7 @@ namespace Fragmentation {
   // supplies a wave height. NaturalOcean's `Sea` class is reached by
   // reflection rather than a hard dependency.
   public static class Water {
-    static System.Func<Vector3d, float> waves;   // NaturalOcean's wave height, via its accessor
+    static Func<Vector3d, float> waves;   // NaturalOcean's wave height, via its accessor
 
     // Keystone's wave height, when it has a provider.
     static bool keystones = true;   // cleared once Keystone throws
@@ -37,16 +37,16 @@ namespace Fragmentation {
     // Wave height above the mean level; 0 where the sea is flat.
     public static float Height(Vector3d world) {
       if (keystones) try {
-        if (Keystones(world, out float kh)) return kh;
-      } catch (System.Exception) {
+        if (Keystones(world, out float height)) return height;
+      } catch (Exception) {
         keystones = false;                     // gone since — stop asking
       }
 
       // The lookup runs once. Assemblies loaded later are never searched.
-      if (looked == false) {
+      if (!looked) {
         looked = true;
         try {
-          System.Type sea = null;
+          Type sea = null;
           foreach (var a in AssemblyLoader.loadedAssemblies)
             if (a?.assembly != null && (sea = a.assembly.GetType("NaturalOcean.Sea")) != null) break;
           var m = sea?.GetMethod("HeightAt",
@@ -54,11 +54,11 @@ namespace Fragmentation {
           // It needs an exact static HeightAt(Vector3d) returning float, or no delegate is made.
           if (m != null && m.ReturnType == typeof(float))
             waves = (Func<Vector3d, float>)m.CreateDelegate(typeof(Func<Vector3d, float>));
-        } catch (System.Exception) { waves = null; }
+        } catch (Exception) { waves = null; }
       }
       if (waves == null) return 0f;
       try { return waves(world); }
-      catch (System.Exception) { waves = null; return 0f; }
+      catch (Exception) { waves = null; return 0f; }
     }
 
     // Density of this body's ocean, or 1 where there is none.
