@@ -65,7 +65,7 @@ namespace Fragmentation
                 try { part.UpdateMass(); } catch (Exception) { }
                 long spent = Stopwatch.GetTimestamp() - start;
                 budgetMs -= (float)(spent * 1000d / Stopwatch.Frequency);
-                Prof.Ticks[first ? 11 : 7] += spent;
+                Prof.Ticks[first ? Prof.FirstSkin : Prof.Skin] += spent;
                 Crashes.FixedTicks += spent;
                 RebuildTicks += spent; Rebuilds++;
             }
@@ -240,7 +240,7 @@ namespace Fragmentation
             for (int ii = 0; ii < tr.Length; ii++)
             {
                 int t = tr[ii] * 3;
-                float mL = 0f, mK = 0f, mM = 0f;
+                float shift0 = 0f, shift1 = 0f, shift2 = 0f;
                 for (int k0 = 0; k0 < 3; k0++)
                 {
                     int v = t + k0;
@@ -289,20 +289,20 @@ namespace Fragmentation
                         ox += on.x * move; oy += on.y * move; oz += on.z * move;
                     }
                     float shift = Mathf.Sqrt(ox * ox + oy * oy + oz * oz);
-                    Vector3 outq = new Vector3(orig.x + ox, orig.y + oy, orig.z + oz);
+                    Vector3 shifted = new Vector3(orig.x + ox, orig.y + oy, orig.z + oz);
                     // The peel turn comes after crush and dent; the extra 5 cm makes its normals
                     // lean to the face even where nothing else moved it.
-                    if (flap) { outq = p.hinge + rot * (outq - p.hinge); shift += 0.05f; }
-                    pos[v] = outq;
-                    if (k0 == 0) mL = shift; else if (k0 == 1) mK = shift; else mM = shift;
+                    if (flap) { shifted = p.hinge + rot * (shifted - p.hinge); shift += 0.05f; }
+                    pos[v] = shifted;
+                    if (k0 == 0) shift0 = shift; else if (k0 == 1) shift1 = shift; else shift2 = shift;
                 }
                 Vector3 a = pos[t], b = pos[t + 1], cV = pos[t + 2];
-                Vector3 mF = Vector3.Cross(b - a, cV - a);
+                Vector3 face = Vector3.Cross(b - a, cV - a);
                 // A degenerate triangle keeps its original normal.
-                mF = mF.sqrMagnitude > 1e-14f ? mF.normalized : plan.n[t];
-                nrm[t] = Blend(flap ? rot * plan.n[t] : plan.n[t], mF, mL);
-                nrm[t + 1] = Blend(flap ? rot * plan.n[t + 1] : plan.n[t + 1], mF, mK);
-                nrm[t + 2] = Blend(flap ? rot * plan.n[t + 2] : plan.n[t + 2], mF, mM);
+                face = face.sqrMagnitude > 1e-14f ? face.normalized : plan.n[t];
+                nrm[t] = Blend(flap ? rot * plan.n[t] : plan.n[t], face, shift0);
+                nrm[t + 1] = Blend(flap ? rot * plan.n[t + 1] : plan.n[t + 1], face, shift1);
+                nrm[t + 2] = Blend(flap ? rot * plan.n[t + 2] : plan.n[t + 2], face, shift2);
             }
         }
 
@@ -320,7 +320,7 @@ namespace Fragmentation
             // vb, nb, ub and tb are static and shared by all hulls, grown with 4096 spare slots
             // for rim vertices. Every rebuild rewrites them up to vertexCount.
             if (vb == null || vb.Length < V * 2 + 4096) Grow(V * 2 + 4096);
-            long T0 = Stopwatch.GetTimestamp();
+            long began = Stopwatch.GetTimestamp();
             for (int i = 0; i < gone.Length; i++)
             {
                 // Only flagged standing cells are recomputed; gone cells keep their flags.
@@ -335,21 +335,21 @@ namespace Fragmentation
                 vb[V + i] = new Vector3(p.x - n.x * th, p.y - n.y * th, p.z - n.z * th);
                 nb[V + i] = new Vector3(-n.x, -n.y, -n.z);
             }
-            long tS = Stopwatch.GetTimestamp();
+            long shaped = Stopwatch.GetTimestamp();
             if (inside == null) inside = Inside();
             // True once any area is lost (0.9999 absorbs float sums) or any cell is peeled. Only
             // then are inner faces and rims listed, since a whole hull shows no inside.
-            bool anyPeeled = leftArea < plan.area * 0.9999f || peels.Count > 0;
+            bool opened = leftArea < plan.area * 0.9999f || peels.Count > 0;
             // One list per slot, one sooted per slot, and one for the inside: 2 slots give 5
             // lists.
-            int universes = slots * 2 + 1;
-            if (lists == null || lists.Length != universes)
+            int listCount = slots * 2 + 1;
+            if (lists == null || lists.Length != listCount)
             {
-                lists = new List<int>[universes];
-                for (int u = 0; u < universes; u++) lists[u] = new List<int>();
+                lists = new List<int>[listCount];
+                for (int u = 0; u < listCount; u++) lists[u] = new List<int>();
                 topology = true;
             }
-            List<int> sideStrips = lists[universes - 1];
+            List<int> sideStrips = lists[listCount - 1];
             int lastCount = vertexCount;
             if (topology)
             {
@@ -358,23 +358,23 @@ namespace Fragmentation
                 for (int i = 0; i < gone.Length; i++)
                 {
                     if (gone[i]) continue;
-                    bool bn = burnt[i];
+                    bool sooted = burnt[i];
                     foreach (int t in plan.cells[i].tris)
                     {
                         int mi = t * 3;
-                        List<int> l2 = lists[plan.slot[t] + (bn ? slots : 0)];
-                        l2.Add(mi); l2.Add(mi + 1); l2.Add(mi + 2);
+                        List<int> list = lists[plan.slot[t] + (sooted ? slots : 0)];
+                        list.Add(mi); list.Add(mi + 1); list.Add(mi + 2);
                         // Inner triangles are listed with reversed winding so they face inward.
-                        if (anyPeeled) { sideStrips.Add(V + mi); sideStrips.Add(V + mi + 2); sideStrips.Add(V + mi + 1); }
+                        if (opened) { sideStrips.Add(V + mi); sideStrips.Add(V + mi + 2); sideStrips.Add(V + mi + 1); }
                     }
                 }
                 // innerOwn marks where the inner faces end in the inside list. Everything after it
                 // is rim strips, redone each rebuild.
                 innerOwn = (sideStrips != null ? sideStrips.Count : 0);
             }
-            else if (anyPeeled && sideStrips.Count > innerOwn)
+            else if (opened && sideStrips.Count > innerOwn)
                 sideStrips.RemoveRange(innerOwn, sideStrips.Count - innerOwn);
-            if (anyPeeled)
+            if (opened)
             {
                 int at = V * 2;
                 for (int i = 0; i < gone.Length; i++)
@@ -413,10 +413,10 @@ namespace Fragmentation
             }
             else if (topology || vertexCount == 0)
                 vertexCount = V * 2;
-            long T1 = Stopwatch.GetTimestamp();
+            long listed = Stopwatch.GetTimestamp();
             // Any loss or peel uploads the full topology each rebuild, since rim vertices are
             // regenerated every time.
-            bool topo = topology || anyPeeled || vertexCount != lastCount;
+            bool topo = topology || opened || vertexCount != lastCount;
             if (vertexCount > 65000 && mesh.indexFormat != UnityEngine.Rendering.IndexFormat.UInt32) { mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32; topo = true; }
             // The mesh is cleared before the vertex count changes, so old triangles never index
             // past the new vertices.
@@ -435,11 +435,11 @@ namespace Fragmentation
                 Material[] mats = new Material[Mathf.Max(1, active)];
                 Color[] tints = new Color[mats.Length];
                 int s = 0;
-                for (int u = 0; u < universes; u++)
+                for (int u = 0; u < listCount; u++)
                 {
                     if (lists[u].Count == 0) continue;
                     mesh.SetTriangles(lists[u], s, false);
-                    if (u == universes - 1) { mats[s] = inside; tints[s] = new Color(0.86f, 0.85f, 0.82f, 1f); }
+                    if (u == listCount - 1) { mats[s] = inside; tints[s] = new Color(0.86f, 0.85f, 0.82f, 1f); }
                     else
                     {
                         int slot = u % slots;
@@ -459,8 +459,8 @@ namespace Fragmentation
             }
             mesh.RecalculateBounds();
             topology = false;
-            long T2 = Stopwatch.GetTimestamp();
-            ShapeTicks += tS - T0; ListTicks += T1 - tS; UploadTicks += T2 - T1;
+            long uploaded = Stopwatch.GetTimestamp();
+            ShapeTicks += shaped - began; ListTicks += listed - shaped; UploadTicks += uploaded - listed;
         }
 
         private static void Grow(int room)

@@ -65,7 +65,7 @@ namespace Fragmentation
         private bool shapeStale = true;
 
         private static readonly int ColorId = Shader.PropertyToID("_Color");
-        private static float budgetMs = 3f;
+        private static float budgetMs = BudgetMs;
         private static readonly List<Vector3> shapePoints = new List<Vector3>();
         private static readonly List<int> shapeTris = new List<int>();
         private static readonly int[] crushOn = new int[8];
@@ -272,13 +272,13 @@ namespace Fragmentation
             // Only six crushes are kept; the oldest is dropped, and its shape leaves a cell when
             // that cell is next reshaped.
             if (found >= 0) crushes[found] = c; else { if (crushes.Count >= 6) crushes.RemoveAt(0); crushes.Add(c); }
-            int out_ = 0;
+            int taken = 0;
             // A cell goes once its farthest box corner lies within 55% of the depth from the
             // contact.
-            for (int i = 0; i < gone.Length; i++) if (!gone[i] && Highest(i, c.at, c.way) < c.depth * 0.55f) { Remove(i, Torn.Crushed); out_++; }
-            if (out_ > 0) Flaps(0.20f, 20f, 70f);
+            for (int i = 0; i < gone.Length; i++) if (!gone[i] && Highest(i, c.at, c.way) < c.depth * 0.55f) { Remove(i, Torn.Crushed); taken++; }
+            if (taken > 0) Flaps(0.20f, 20f, 70f);
             Touch(c.at, c.way, c.zone + 0.1f);
-            return out_;
+            return taken;
         }
 
         // Ground rubbing under the part: its bottom is ground away pass by pass,
@@ -308,12 +308,12 @@ namespace Fragmentation
             float passes = work / Mathf.Max(0.001f, toughness * span);
             c.depth = Mathf.Min(Extent(way), c.depth + Mathf.Min(passes, 0.25f * plan.edge + 0.02f));
             if (found >= 0) crushes[found] = c; else { if (crushes.Count >= 6) crushes.RemoveAt(0); crushes.Add(c); }
-            int out_ = 0;
+            int taken = 0;
             // A cell goes once the middle of its box span along up is below the worn depth.
-            for (int i = 0; i < gone.Length; i++) if (!gone[i] && 0.5f * (Lowest(i, c.at, c.way) + Highest(i, c.at, c.way)) < c.depth) { Remove(i, Torn.Ground); out_++; }
-            if (out_ > 0) Flaps(0.03f, 15f, 50f);
+            for (int i = 0; i < gone.Length; i++) if (!gone[i] && 0.5f * (Lowest(i, c.at, c.way) + Highest(i, c.at, c.way)) < c.depth) { Remove(i, Torn.Ground); taken++; }
+            if (taken > 0) Flaps(0.03f, 15f, 50f);
             Touch(c.at, c.way, c.depth + 0.03f);
-            return out_;
+            return taken;
         }
 
         public int Wear(Vector3 worldAt, Vector3 worldUp, float worn)
@@ -360,7 +360,7 @@ namespace Fragmentation
         {
             List<int> off = new List<int>();
             Vector3 at = part.transform.InverseTransformPoint(worldAt);
-            Vector3 So = part.transform.InverseTransformDirection(worldUp).normalized;
+            Vector3 up = part.transform.InverseTransformDirection(worldUp).normalized;
             float keep = Mathf.Clamp01(leaveShare) * plan.area;
             List<KeyValuePair<float, int>> near = new List<KeyValuePair<float, int>>();
             for (int i = 0; i < gone.Length; i++) if (!gone[i])
@@ -368,7 +368,7 @@ namespace Fragmentation
                 HullPlan.Cell c = plan.cells[i];
                 // Lower keys go first: distance times a random 0.7-1.3, less a bias for cells
                 // higher along up and facing up.
-                float want = (c.mid - at).magnitude * UnityEngine.Random.Range(0.7f, 1.3f) - 0.35f * plan.size * (Vector3.Dot(c.mid - plan.mid, So) / Mathf.Max(0.1f, plan.size) + 0.3f * Vector3.Dot(c.normal, So));
+                float want = (c.mid - at).magnitude * UnityEngine.Random.Range(0.7f, 1.3f) - 0.35f * plan.size * (Vector3.Dot(c.mid - plan.mid, up) / Mathf.Max(0.1f, plan.size) + 0.3f * Vector3.Dot(c.normal, up));
                 near.Add(new KeyValuePair<float, int>(want, i));
             }
             near.Sort((a, b) => a.Key.CompareTo(b.Key));
@@ -413,7 +413,7 @@ namespace Fragmentation
         // largest connected piece stays; every other piece comes off whole.
         public List<List<int>> CutLoose()
         {
-            List<List<int>> out_ = new List<List<int>>();
+            List<List<int>> loose = new List<List<int>>();
             int N = gone.Length;
             bool[] seen = new bool[N];
             Dictionary<int, List<int>> main = new Dictionary<int, List<int>>();
@@ -440,11 +440,11 @@ namespace Fragmentation
             {
                 // Compared by reference: main holds the very list kept.
                 if (main[plan.cells[p[0]].island] == p) continue;   // still part of this one
-                out_.Add(p);
+                loose.Add(p);
             }
             // Removal waits until the search is done, so gone does not change mid-traversal.
-            foreach (List<int> p in out_) foreach (int c in p) Remove(c, Torn.Cut);
-            return out_;
+            foreach (List<int> p in loose) foreach (int c in p) Remove(c, Torn.Cut);
+            return loose;
         }
 
         // Cells straddling the plane through a point, across a direction, come off.
