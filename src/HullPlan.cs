@@ -206,11 +206,11 @@ namespace Fragmentation
                     if (!Solid(mats[Mathf.Min(s, mats.Length - 1)]) || mesh.GetTopology(s) != MeshTopology.Triangles)
                         continue;
                     int[] tris = mesh.GetTriangles(s);
-                    // The section index is global across meshes, and sf and ss record where it
-                    // came from.
-                    raw.slots.Add(sf.Count);
-                    sf.Add(f);
-                    ss.Add(s);
+                    // The section index is global across meshes, and sectionFilter and sectionSub
+                    // record where it came from.
+                    raw.slots.Add(sectionFilter.Count);
+                    sectionFilter.Add(f);
+                    sectionSub.Add(s);
                     raw.tris.Add(tris);
                     triangles += tris.Length / 3;
                 }
@@ -407,8 +407,8 @@ namespace Fragmentation
             t = gt.ToArray();
             slot = gslot.ToArray();
             int[] comp = gcomp.ToArray();
-            slotFilter = sf.ToArray();
-            slotSub = ss.ToArray();
+            slotFilter = sectionFilter.ToArray();
+            slotSub = sectionSub.ToArray();
             gp = gn = null;
             guv = null;
             gt = null;
@@ -451,7 +451,7 @@ namespace Fragmentation
                 }
                 // Sites spread over the whole surface of the mesh, weighted by area, with
                 // radii drawn from a bounded power law.
-                int hulls = Mathf.Clamp(Mathf.RoundToInt(area[c] / (edge * edge)), 2, 90);
+                int siteCount = Mathf.Clamp(Mathf.RoundToInt(area[c] / (edge * edge)), 2, 90);
                 float rMin = edge * 0.45f;
                 float rMax = edge * 1.9f;
                 const float shape = 1.6f;
@@ -467,7 +467,7 @@ namespace Fragmentation
                     cum.Add(acc);
                     of.Add(t);
                 }
-                for (int hNo = 0; hNo < hulls; hNo++)
+                for (int i = 0; i < siteCount; i++)
                 {
                     float pick = (float)rng.NextDouble() * acc;
                     // Finds the first triangle whose running area reaches the pick, so triangles
@@ -542,20 +542,20 @@ namespace Fragmentation
 
             // Sites no triangle chose are dropped, and the rest renumbered in order.
             {
-                var slotOf = new int[site.Count];
-                for (int i = 0; i < slotOf.Length; i++)
-                    slotOf[i] = -1;
+                var newIndex = new int[site.Count];
+                for (int i = 0; i < newIndex.Length; i++)
+                    newIndex[i] = -1;
                 var present = new List<List<int>>();
                 for (int t = 0; t < n; t++)
                 {
                     int old = cellOf[t];
-                    if (slotOf[old] < 0)
+                    if (newIndex[old] < 0)
                     {
-                        slotOf[old] = present.Count;
+                        newIndex[old] = present.Count;
                         present.Add(new List<int>());
                     }
-                    cellOf[t] = slotOf[old];
-                    present[slotOf[old]].Add(t);
+                    cellOf[t] = newIndex[old];
+                    present[newIndex[old]].Add(t);
                 }
                 cells = new Cell[present.Count];
 
@@ -769,8 +769,8 @@ namespace Fragmentation
                     // below.
                     int m = gp.Count;
                     Mid(b, b + 1);          // m
-                    Mid( b + 1, b + 2);     // m + 1
-                    Mid( b + 2, b );        // m + 2
+                    Mid(b + 1, b + 2);      // m + 1
+                    Mid(b + 2, b);          // m + 2
                     int a0 = b, a1 = b + 1, a2 = b + 2, m01 = m, m12 = m + 1, m20 = m + 2;
                     // Bit 1 is edge 0-1, bit 2 is edge 1-2 and bit 4 is edge 2-0. Every case keeps
                     // the triangle's winding.
@@ -866,7 +866,7 @@ namespace Fragmentation
         List<Vector4> gt = new List<Vector4>();
         List<int> gslot = new List<int>(), gcomp = new List<int>();
         // Which mesh and which of its submeshes each section came from.
-        List<int> sf = new List<int>(), ss = new List<int>();
+        List<int> sectionFilter = new List<int>(), sectionSub = new List<int>();
         List<Raw> raws = new List<Raw>();
     }
 }

@@ -159,8 +159,8 @@ namespace Fragmentation
                             if (src.t != null)
                             {
                                 Vector4 tg = src.t[vi];
-                                Vector3 b = tf.MultiplyVector(new Vector3(tg.x, tg.y, tg.z)).normalized;
-                                s.t.Add(new Vector4(b.x, b.y, b.z, tg.w));
+                                Vector3 tangent = tf.MultiplyVector(new Vector3(tg.x, tg.y, tg.z)).normalized;
+                                s.t.Add(new Vector4(tangent.x, tangent.y, tangent.z, tg.w));
                             }
                             else
                             {
@@ -481,11 +481,11 @@ namespace Fragmentation
             // middle with turn puts them back where they were.
             Quaternion into = Quaternion.Inverse(turn);
 
-            int new3 = cell.tris.Count;
-            var vs = new Vector3[new3 * 6];
-            var ns = new Vector3[new3 * 6];
-            var uvs = new Vector2[new3 * 6];
-            var ts = new Vector4[new3 * 6];
+            int triangles = cell.tris.Count;
+            var vs = new Vector3[triangles * 6];
+            var ns = new Vector3[triangles * 6];
+            var uvs = new Vector2[triangles * 6];
+            var ts = new Vector4[triangles * 6];
             int slots = s.materials.Count;
             var subs = new List<int>[slots];
 
@@ -493,7 +493,7 @@ namespace Fragmentation
             Vector3 hi = Vector3.one * float.MinValue;
             int v = 0;
 
-            for (int i = 0; i < new3; i++)
+            for (int i = 0; i < triangles; i++)
             {
                 int tri = cell.tris[i], i0 = tri * 3;
 
@@ -522,7 +522,7 @@ namespace Fragmentation
                 int m = s.mat[tri];
 
                 if (subs[m] == null)
-                    subs[m] = new List<int>(new3 * 6);
+                    subs[m] = new List<int>(triangles * 6);
 
                 subs[m].Add(v); subs[m].Add(v + 1); subs[m].Add(v + 2);
                 // Indices 3, 5, 4 reverse the winding for the back face.
