@@ -174,18 +174,18 @@ namespace Fragmentation
             {
                 // Too far along or across from the last station: a new stretch.
                 Vector3 delta = Vector3.ProjectOnPlane(p - f.lastWorld, n);
-                float along2 = Vector3.Dot(delta, dir);
-                float cross = (delta - dir * along2).magnitude;
+                float ahead = Vector3.Dot(delta, dir);
+                float cross = (delta - dir * ahead).magnitude;
                 // Distances are measured on the ground plane from the last station. More than 8 m
                 // ahead or 6 m aside is a jump, not a slide. Moving backwards passes this test and
                 // returns below.
-                if (along2 > 8f || cross > 6f) fresh = true;
+                if (ahead > 8f || cross > 6f) fresh = true;
                 else
                 {
                     f.lastTime = now;
                     // Moving less than one spacing adds nothing, but lastTime is already
                     // refreshed, so the stretch stays open.
-                    if (along2 < f.spacing) return; // inside one segment
+                    if (ahead < f.spacing) return; // inside one segment
                 }
             }
             if (fresh)
@@ -244,8 +244,8 @@ namespace Fragmentation
                 : Mathf.Clamp(bite * 0.9f + 0.04f, 0.04f, 0.6f);
             // A long gap on soil is filled with up to six stations, width and
             // depth eased from the last one; paving takes a single step.
-            float lw = f.width.Count > 0 ? f.width[f.width.Count - 1] : w;
-            float ld = f.deep.Count > 0 ? f.deep[f.deep.Count - 1] : bitten;
+            float lastWidth = f.width.Count > 0 ? f.width[f.width.Count - 1] : w;
+            float lastDeep = f.deep.Count > 0 ? f.deep[f.deep.Count - 1] : bitten;
             float gap = (p - f.lastWorld).magnitude;
             int steps = f.paved || f.at.Count == 0 ? 1
                 : Mathf.Clamp(Mathf.FloorToInt(gap / f.spacing), 1, 6);
@@ -257,24 +257,24 @@ namespace Fragmentation
                 Vector3.Cross(n, dir).normalized);
             for (int k = 1; k <= steps && f.at.Count < cap; k++)
             {
-                float sk = k / (float)steps;
-                Vector3 q = Vector3.Lerp(from, p, sk);
-                float gk = Mathf.Lerp(lw, w, sk);
-                float dk = Mathf.Lerp(ld, bitten, sk);
+                float share = k / (float)steps;
+                Vector3 q = Vector3.Lerp(from, p, share);
+                float stationWidth = Mathf.Lerp(lastWidth, w, share);
+                float stationDeep = Mathf.Lerp(lastDeep, bitten, share);
                 // For k = 1 this is the distance from the last survey's point. run is the running
                 // sum of these distances and starts at 0.
                 float advance = (q - f.lastWorld).magnitude;
                 f.at.Add(t.InverseTransformPoint(q));
                 f.up.Add(upLocal);
                 f.side.Add(sideLocal);
-                f.width.Add(gk);
-                f.deep.Add(dk);
+                f.width.Add(stationWidth);
+                f.deep.Add(stationDeep);
                 f.run.Add(f.run.Count == 0 ? 0f
                     : f.run[f.run.Count - 1] + advance);
                 // Texture turns over what was rolled, at the body's footprint.
                 f.turns.Add(f.turns.Count == 0 ? Random.value
                     : f.turns[f.turns.Count - 1] + advance
-                    / Mathf.Clamp(2f * gk, 1.2f, 7f));
+                    / Mathf.Clamp(2f * stationWidth, 1.2f, 7f));
                 // Null means the ground here has not been read yet.
                 f.lift.Add(null); // sampled in Build
                 f.lastWorld = q;
@@ -543,19 +543,19 @@ namespace Fragmentation
                 if ((c.transform.localPosition - local).magnitude
                     < c.transform.localScale.x * .8f)
                 {
-                    float R2 = Mathf.Min(7f, Mathf.Pow(
+                    float grown = Mathf.Min(7f, Mathf.Pow(
                         Mathf.Pow(c.transform.localScale.x, 3f) + R * R * R, 1f / 3f));
-                    c.transform.localScale = new Vector3(R2, R2, R2);
+                    c.transform.localScale = new Vector3(grown, grown, grown);
                     Clods(p, n, velocity, R);
                     return;
                 }
             }
             // Turned the way it was going, or any way if it came straight down.
-            Vector3 out_ = Vector3.ProjectOnPlane(velocity, n);
+            Vector3 ahead = Vector3.ProjectOnPlane(velocity, n);
             // Less than 0.1 m/s along the ground counts as straight down.
-            if (out_.sqrMagnitude < .01f)
-                out_ = Vector3.ProjectOnPlane(Random.onUnitSphere, n);
-            out_.Normalize();
+            if (ahead.sqrMagnitude < .01f)
+                ahead = Vector3.ProjectOnPlane(Random.onUnitSphere, n);
+            ahead.Normalize();
             float slide = Mathf.Clamp01(Vector3.ProjectOnPlane(velocity, n).magnitude
                 / Mathf.Max(.1f, velocity.magnitude));
             var go = new GameObject("Fragmentation crater") { layer = 15 };
@@ -565,7 +565,7 @@ namespace Fragmentation
             // the side Bowl stretches. The inverse root rotation turns this world rotation into
             // the root's space.
             go.transform.localRotation = Quaternion.Inverse(t.rotation)
-                * Quaternion.LookRotation(Vector3.Cross(out_, n), n);
+                * Quaternion.LookRotation(Vector3.Cross(ahead, n), n);
             go.transform.localScale = new Vector3(R, R, R);
             go.AddComponent<MeshFilter>();
             bowls.Add(new KeyValuePair<GameObject, float>(go, slide));
@@ -640,9 +640,9 @@ namespace Fragmentation
                         + .08f * Mathf.Sin(a * 7f + 1.3f * ring);
                     // Only the forward half (cos a > 0, local +x) is stretched, up to 1.5× for a
                     // full slide. Its height is also raised, up to 1.8×.
-                    float upUp = Mathf.Max(0f, Mathf.Cos(a));
+                    float forward = Mathf.Max(0f, Mathf.Cos(a));
                     Vector3 lp = new Vector3(Mathf.Cos(a)
-                            * (1f + .5f * shallow * upUp), 0f, Mathf.Sin(a))
+                            * (1f + .5f * shallow * forward), 0f, Mathf.Sin(a))
                         * rs[ring] * grow;
                     // Each point sits on the terrain under it.
                     Vector3 cast = centre + toWorld * (lp * R);
@@ -652,7 +652,7 @@ namespace Fragmentation
                         GroundMask, QueryTriggerInteraction.Ignore))
                         sag = Vector3.Dot(hit.point - centre, axis) / R;
                     verts.Add(new Vector3(lp.x,
-                        sag + ds[ring] * (1f + .8f * upUp) + .03f / R,
+                        sag + ds[ring] * (1f + .8f * forward) + .03f / R,
                         lp.z));
                     uvs.Add(new Vector2(us[ring], k / (float)rays * 3f));
                 }
@@ -704,9 +704,9 @@ namespace Fragmentation
                 Vector3 o = f.at[i];
                 Vector3 side = f.side[i];
                 Vector3 up = f.up[i];
-                float advance2 = f.run[i];
+                float run = f.run[i];
                 float halfW = grading[i] * 0.5f * (1f
-                    + 0.05f * Noise(advance2 * 0.31f, 0.5f, f.seed));
+                    + 0.05f * Noise(run * 0.31f, 0.5f, f.seed));
                 float[] lift = f.lift[i];
                 bool read = lift == null;
                 // A station's ground is read once; later builds reuse it.
@@ -728,7 +728,7 @@ namespace Fragmentation
                     // The scrape sits 1.5 cm above the read ground, plus this furrow's layer.
                     verts.Add(d + up * (lift[k] + 0.015f + f.layer));
                     // U across, V along: the run in metres over 2.5.
-                    uvs.Add(new Vector2((float)k / (aw - 1), advance2 / 2.5f));
+                    uvs.Add(new Vector2((float)k / (aw - 1), run / 2.5f));
                 }
             }
             AddStrip(tris, n, aw);
