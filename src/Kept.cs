@@ -59,7 +59,7 @@ namespace Fragmentation
             // ids of parts already written, so a waiting copy of the same part is not added as
             // well and the live hull wins
             HashSet<uint> written = new HashSet<uint>();
-            // only the loaded vessels have parts to read  see what each one says
+            // only the loaded vessels have parts to read: see what each one says
             foreach (Vessel vessel in FlightGlobals.VesselsLoaded)
             {
                 if (vessel == null)
@@ -91,7 +91,7 @@ namespace Fragmentation
             }
         }
 
-        // read apart from the marks  a hull waits until its part is loaded
+        // read apart from the marks: a hull waits until its part is loaded
         public static void LoadHulls(ConfigNode node)
         {
             waiting.Clear();
@@ -103,7 +103,7 @@ namespace Fragmentation
             waitingSince = Time.unscaledTime;
         }
 
-        // called often  the vessels are only there once they are loaded
+        // called often: the vessels are only there once they are loaded
         // and may be loaded long after the flight began
         public static void Restore()
         {
@@ -172,8 +172,7 @@ namespace Fragmentation
         {
             get
             {
-                string count = waiting.Count.ToString() + " torn parts waiting, " + restored.ToString() + " done again";
-                return count;
+                return waiting.Count + " torn parts waiting, " + restored + " done again";
             }
         }
     }
