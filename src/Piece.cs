@@ -197,9 +197,9 @@ namespace Fragmentation
                 Mathf.Max(b.size.z, 0.06f));
 
             // Its real outline rather than its box, where it is big enough to be worth one.
-            bool eyed = b.extents.magnitude > 0.6f && piece.Shape(mesh);
-            piece.box.enabled = !eyed;
-            if (piece.hull != null) piece.hull.enabled = eyed;
+            bool shaped = b.extents.magnitude > 0.6f && piece.Shape(mesh);
+            piece.box.enabled = !shaped;
+            if (piece.hull != null) piece.hull.enabled = shaped;
 
             go.SetActive(true);
 
@@ -366,10 +366,10 @@ namespace Fragmentation
         {
             if (all.Count == 0) return;
             float now = Time.time;
-            bool weigher = !GameWeighs();
+            bool addGravity = !GameWeighs();
             // The frame velocity is added to a piece's own velocity to give its speed against the
             // air and water.
-            Vector3 gee = Vector3.zero, waft = (Vector3)Krakensbane.GetFrameVelocity();
+            Vector3 gee = Vector3.zero, frame = (Vector3)Krakensbane.GetFrameVelocity();
             float air = 0f;   // kg/m3 where the first piece is, read once per step
             var body = FlightGlobals.currentMainBody;
             // Every piece is given the gravity and air density at the first piece's place.
@@ -420,14 +420,14 @@ namespace Fragmentation
 
                 var vel = r.velocity;
 
-                if (weigher) r.AddForce(gee, ForceMode.Acceleration);
+                if (addGravity) r.AddForce(gee, ForceMode.Acceleration);
 
                 // Air drag against the relative wind, the frame's own
                 // velocity included; capped so that it can at most halve
                 // the piece's speed in one step.
                 if (air > 0f)
                 {
-                    var wind = vel + waft;
+                    var wind = vel + frame;
                     float speed2 = wind.sqrMagnitude;
                     if (speed2 > 0.25f)
                     {
@@ -453,7 +453,7 @@ namespace Fragmentation
                     // Lift is Water.Density / rho of gravity, so a piece no denser than water is
                     // held up at least as strongly as it is pulled down.
                     r.AddForce(-gee * (Water.Density / rho), ForceMode.Acceleration);
-                    var wind = vel + waft;
+                    var wind = vel + frame;
                     float speed2 = wind.sqrMagnitude;
                     if (speed2 > 0.0001f)
                     {
