@@ -36,9 +36,9 @@ namespace Fragmentation
             public Vector3 at;
             public Vector3 v;
             public Vector3 w;
-            public Vector3 g;
+            public Vector3 ground;
             public Vector3 up;
-            public Vector3 o;
+            public Vector3 sampledAt;
             public Vector3 euler;
             public Quaternion turn;
             public float size;
@@ -63,7 +63,7 @@ namespace Fragmentation
         internal const int Most = 900;
         private static readonly Bit[] all = new Bit[Most];
         private static int rays;
-        private static int turn;
+        private static int current;
         private static int rayTurn;
 
         public static bool Coulomb = true;
@@ -110,7 +110,7 @@ namespace Fragmentation
         private static readonly int[] dropAt = new int[DropMost];
         private static readonly float[] dropAge = new float[DropMost];
         private static Ears ears;
-        private static UnityEngine.Texture2D turfTexture;
+        private static Texture2D turfTexture;
 
         public static float Grip(Ground.Feel f, bool paved)
         {
@@ -189,7 +189,7 @@ namespace Fragmentation
                 if (d < gap) { gap = d; near = i; }
             }
             if (near >= 0 && gap < 0.01f) return (Kind)(SkinFirst + near);
-            int spare = System.Array.IndexOf(skinUsed, false);
+            int spare = Array.IndexOf(skinUsed, false);
             // All slots are taken, so every slot that no living bit uses is freed.
             if (spare < 0)
             {
@@ -290,9 +290,9 @@ namespace Fragmentation
                 b.w = UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(4f, 25f);
                 b.turn = UnityEngine.Random.rotation;
                 b.euler = b.turn.eulerAngles;
-                b.g = g;
+                b.ground = g;
                 b.up = sky;
-                b.o = g;
+                b.sampledAt = g;
                 // Inverse CDF of a power law with exponent 1.6, cut off at biggest: u=0 gives
                 // smallest and u=1 gives biggest. With smallest 0.01 and biggest 0.1, cut is about
                 // 0.025 and u=0.5 gives about 0.015, so small bits dominate.
@@ -439,7 +439,7 @@ namespace Fragmentation
                 int i = start - step;
                 if (i < 0) i += mine;
                 ref Bit b = ref all[i];
-                turn = i;
+                current = i;
                 b.age += dt;
                 if (b.age > b.life)
                 {
@@ -466,22 +466,22 @@ namespace Fragmentation
                     b.turn = Quaternion.AngleAxis(b.w.magnitude * dt * Mathf.Rad2Deg, b.w.normalized) * b.turn;
                 // Height of the bit's underside above the ground plane, taking 0.3 of size as its
                 // half-thickness.
-                float h = Vector3.Dot(b.at - b.g, b.up) - b.size * 0.3f;
+                float h = Vector3.Dot(b.at - b.ground, b.up) - b.size * 0.3f;
                 // A bit far from where ground was last sampled linecasts along this step's path,
                 // at most FlightRays per Step, to catch terrain in between.
                 if (Coulomb && h >= Touch && flightRays < FlightRays
-                    && Vector3.ProjectOnPlane(b.at - b.o, b.up).sqrMagnitude > FlightFrom * FlightFrom)
+                    && Vector3.ProjectOnPlane(b.at - b.sampledAt, b.up).sqrMagnitude > FlightFrom * FlightFrom)
                 {
                     ++flightRays;
                     RaycastHit hit;
                     if (Physics.Linecast(before, b.at, out hit, 32768, QueryTriggerInteraction.Ignore)
                         && Vector3.Dot(hit.normal, sky) >= 0.5f)
                     {
-                        b.g = hit.point;
+                        b.ground = hit.point;
                         b.up = hit.normal;
-                        b.o = hit.point;
+                        b.sampledAt = hit.point;
                         b.felt = true;
-                        h = Vector3.Dot(b.at - b.g, b.up) - b.size * 0.3f;
+                        h = Vector3.Dot(b.at - b.ground, b.up) - b.size * 0.3f;
                     }
                 }
                 // Once per flight, a falling bit that has not yet probed may predict where it
@@ -563,7 +563,7 @@ namespace Fragmentation
             // FirstRays allowance beyond the budget.
             bool found = !b.felt || b.aheadFound;
             if (h < 0 && b.aheadFound) fetch = Mathf.Min(fetch, AheadNear);
-            if (h < 0 && (!b.felt || Vector3.ProjectOnPlane(b.at - b.g, b.up).sqrMagnitude > fetch * fetch))
+            if (h < 0 && (!b.felt || Vector3.ProjectOnPlane(b.at - b.ground, b.up).sqrMagnitude > fetch * fetch))
             {
                 if (rays < rayBudget || (FirstTouch && found && rays < rayBudget + FirstRays))
                 {
@@ -571,13 +571,13 @@ namespace Fragmentation
                     b.aheadFound = false;
                     if (Ray(ref b, sky))
                     {
-                        h = Vector3.Dot(b.at - b.g, b.up) - b.size * 0.3f;
+                        h = Vector3.Dot(b.at - b.ground, b.up) - b.size * 0.3f;
                         // The new ground lies below the bit, so it is flying again and no contact
                         // is applied.
                         if (h >= Touch) return;
                     }
                 }
-                else if (denied < 0) denied = turn;
+                else if (denied < 0) denied = current;
             }
             else if (h < 0) b.aheadFound = false;
             if (h < 0) b.at -= b.up * h;
@@ -646,7 +646,7 @@ namespace Fragmentation
             }
             // Out of rays: the bit rests unconfirmed and is left for the Seek pre-pass of a later
             // Step.
-            if (denied < 0) denied = turn;
+            if (denied < 0) denied = current;
             if (Flat(b.kind)) Lay(ref b);
         }
 
@@ -655,13 +655,13 @@ namespace Fragmentation
             b.sure = true;
             // Foot of the bit on the old ground plane, kept for comparison with the ground found
             // next.
-            Vector3 old = b.at - b.up * Vector3.Dot(b.at - b.g, b.up);
+            Vector3 old = b.at - b.up * Vector3.Dot(b.at - b.ground, b.up);
             if (Ray(ref b, sky))
             {
                 b.felt = true;
                 // The old foot lies more than 5 cm above the new ground, so the bit falls again
                 // instead of hovering.
-                if (Vector3.Dot(old - b.g, b.up) > 0.05f)
+                if (Vector3.Dot(old - b.ground, b.up) > 0.05f)
                 {
                     b.down = false;
                     return;
@@ -673,14 +673,14 @@ namespace Fragmentation
         private static void Place(ref Bit b)
         {
             if (Flat(b.kind)) Lay(ref b);
-            else b.at += b.up * (b.size * 0.3f - Vector3.Dot(b.at - b.g, b.up));
+            else b.at += b.up * (b.size * 0.3f - Vector3.Dot(b.at - b.ground, b.up));
             b.euler = b.turn.eulerAngles;
         }
 
         private static bool Ray(ref Bit b, Vector3 sky)
         {
             ++rays;
-            float reach = Vector3.ProjectOnPlane(b.at - b.o, b.up).magnitude;
+            float reach = Vector3.ProjectOnPlane(b.at - b.sampledAt, b.up).magnitude;
             CelestialBody body = FlightGlobals.currentMainBody;
             // Drop of a sphere of the body's radius over horizontal distance reach. Reach 1000 m
             // on radius 600000 m adds about 0.83 m of depth.
@@ -704,14 +704,14 @@ namespace Fragmentation
             if (!hold)
             {
                 // On a miss the plane stays, but its anchor moves under the bit, so Slide does not
-                // refetch until the bit slides another fetch distance. o stays put, so the next
-                // ray reaches further.
-                b.g = b.at - b.up * Vector3.Dot(b.at - b.g, b.up);
+                // refetch until the bit slides another fetch distance. sampledAt stays put, so the
+                // next ray reaches further.
+                b.ground = b.at - b.up * Vector3.Dot(b.at - b.ground, b.up);
                 return false;
             }
-            b.g = hit.point;
+            b.ground = hit.point;
             b.up = hit.normal;
-            b.o = hit.point;
+            b.sampledAt = hit.point;
             return true;
         }
 
@@ -731,8 +731,8 @@ namespace Fragmentation
             if (t > FirstAhead) return h;
             b.ahead = true;
             Vector3 meet = b.at + b.v * t + gravity * (0.5f * t * t);
-            meet -= b.up * Vector3.Dot(meet - b.g, b.up);
-            float reach = Vector3.ProjectOnPlane(meet - b.o, b.up).magnitude;
+            meet -= b.up * Vector3.Dot(meet - b.ground, b.up);
+            float reach = Vector3.ProjectOnPlane(meet - b.sampledAt, b.up).magnitude;
             // A landing point within 2 m of where ground was last sampled keeps the current plane.
             if (reach < 2f) return h;
             CelestialBody body = FlightGlobals.currentMainBody;
@@ -756,9 +756,9 @@ namespace Fragmentation
             float near = Vector3.Dot(b.at - hit.point, hit.normal) - b.size * 0.3f;
             // Ground found above the bit would leave it embedded, so the old plane stands.
             if (near < 0f) return h;
-            b.g = hit.point;
+            b.ground = hit.point;
             b.up = hit.normal;
-            b.o = hit.point;
+            b.sampledAt = hit.point;
             b.felt = b.aheadFound = true;
             return near;
         }
@@ -774,7 +774,7 @@ namespace Fragmentation
         {
             b.turn = Lying(b.turn, b.up, out bool over);
             float flatness = (b.kind == (int)Kind.Foil ? 0.25f : over ? 0.1f : 0.02f) * b.size;
-            b.at += b.up * (flatness - Vector3.Dot(b.at - b.g, b.up));
+            b.at += b.up * (flatness - Vector3.Dot(b.at - b.ground, b.up));
             b.euler = b.turn.eulerAngles;
         }
 
@@ -805,8 +805,8 @@ namespace Fragmentation
             for (int i = 0; i < count; i++)
             {
                 all[i].at -= shift;
-                all[i].g -= shift;
-                all[i].o -= shift;
+                all[i].ground -= shift;
+                all[i].sampledAt -= shift;
             }
             shifted = true;
         }
@@ -858,7 +858,7 @@ namespace Fragmentation
                 skinMats[i] = systems[SkinFirst + i].GetComponent<ParticleSystemRenderer>().sharedMaterial;
                 skinUsed[i] = false;
             }
-            systems[(int)Kind.Turf].GetComponent<ParticleSystemRenderer>().sharedMaterial.mainTexture = (Texture)TurfTexture();
+            systems[(int)Kind.Turf].GetComponent<ParticleSystemRenderer>().sharedMaterial.mainTexture = TurfTexture();
         }
 
         private static void Ride(Transform t)
@@ -927,7 +927,7 @@ namespace Fragmentation
             var mat = new Material(shader);
             mat.name = "Fragmentation bits " + kind;
             mat.color = colour;
-            mat.mainTexture = (Texture)Speckle();
+            mat.mainTexture = Speckle();
             if (mat.HasProperty("_SpecColor")) mat.SetColor("_SpecColor", new Color(sheen, sheen, sheen));
             if (mat.HasProperty("_Shininess")) mat.SetFloat("_Shininess", 0.08f);
             rend.sharedMaterial = mat;
@@ -980,9 +980,9 @@ namespace Fragmentation
 
         private static Mesh Foil()
         {
-            var v = new System.Collections.Generic.List<Vector3>();
-            var n = new System.Collections.Generic.List<Vector3>();
-            var t = new System.Collections.Generic.List<int>();
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var t = new List<int>();
             float[,] creases = { { 0f, 0.12f, -0.05f }, { 0.1f, -0.12f, 0.08f }, { -0.06f, 0.09f, 0f } };
             for (int side = 0; side < 2; side++)
             {
@@ -1014,8 +1014,8 @@ namespace Fragmentation
 
         private static Mesh Bolt()
         {
-            var v = new System.Collections.Generic.List<Vector3>();
-            var t = new System.Collections.Generic.List<int>();
+            var v = new List<Vector3>();
+            var t = new List<int>();
             for (int i = 0; i < 6; i++)
             {
                 float a = i * Mathf.PI / 3f, b = (i + 1) * Mathf.PI / 3f;

@@ -11,16 +11,16 @@ namespace Fragmentation {
     //
     // Worldspace, with the gravity taken at the spawn point.
     public static void Emit(Vector3 at, Vector3 v, Vector3 up, int n) {
-      float count = Frag.Times(Frag.SparkCount);
-      n           = Frag.Times(n, count);
+      float times = Frag.Times(Frag.SparkCount);
+      n           = Frag.Times(n, times);
       if (n <= 0) return;
 
       Ready();
 
       var main = system.main;
-      // Capacity scales with the multiplier but never drops below 400. A count of 2.5 gives 1000;
-      // 0.5 gives 400.
-      int need = Mathf.RoundToInt(400f * Mathf.Max(1f, count));
+      // Capacity scales with the multiplier but never drops below 400. A multiplier of 2.5 gives
+      // 1000; 0.5 gives 400.
+      int need = Mathf.RoundToInt(400f * Mathf.Max(1f, times));
       if (main.maxParticles != need) main.maxParticles = need;
 
       // The force module is shared, so each emit re-aims gravity for sparks already in flight too.
