@@ -1,9 +1,5 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
-using VolumetricExplosions;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace Fragmentation
 {
