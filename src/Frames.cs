@@ -45,7 +45,7 @@ namespace Fragmentation
 						UnityEngine.Random.Range(0.2f, 0.7f))
 					: Bar(bar, thick * 0.5f, UnityEngine.Random.Range(-35f, 35f),
 						UnityEngine.Random.Range(-15f, 15f));
-				Material[] sky = { metal };
+				Material[] materials = { metal };
 				float burnt = Mathf.Lerp(1f, 0.45f, soot * UnityEngine.Random.Range(0.4f, 1f));
 				Color[] tint = { new Color(0.86f * burnt, 0.86f * burnt, 0.84f * burnt, 1f) };
 				Vector3 outward = UnityEngine.Random.onUnitSphere;
@@ -57,14 +57,14 @@ namespace Fragmentation
 					if (along.sqrMagnitude > 1e-4f) outward = along.normalized;
 				}
 				Vector3 here = at + outward * (radius * 0.5f);
-				Quaternion openYourEyes = partTurn * UnityEngine.Random.rotation;
+				Quaternion turn = partTurn * UnityEngine.Random.rotation;
 				// Each piece weighs at least 3 g. For a burst, the weight follows arc or bar
 				// length: radius 1 over 90° gives 0.8e-3 × 1.571 ≈ 1.3 g, raised to 3 g.
 				float kg = Crashes.BurstByPropellant
 					? Mathf.Max(0.003f, hoop ? RingKg * 1e-3f * radius * degrees * Mathf.Deg2Rad
 						: BarKg * 1e-3f * bar)
 					: Mathf.Max(0.003f, (hoop ? 0.012f : 0.006f) * radius);
-				Piece p = Piece.Make(frame, sky, tint, here, openYourEyes,
+				Piece p = Piece.Make(frame, materials, tint, here, turn,
 					v + outward * kick * UnityEngine.Random.Range(0.4f, 1f),
 					UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(2f, 8f),
 					kg, frame.bounds.size.x * thick * 2f,
