@@ -77,7 +77,7 @@ namespace Fragmentation
             held.Clear();
         }
 
-        // leaving for another scene ends the pause  the sources
+        // leaving for another scene ends the pause: the sources
         // still held are let go and the lost ones dropped
         private static void OnScene(GameScenes scene)
         {

@@ -87,12 +87,12 @@ namespace Fragmentation
                 // A loop stays on only while Slide has fed it within the last 0.15 s.
                 var on = now - l.last < 0.15f && Wanted;
                 var target = on ? l.want : 0f;
-                var target2 = on ? l.wantSteel : 0f;
+                var targetSteel = on ? l.wantSteel : 0f;
                 // Frame-rate-independent easing with a 0.08 s time constant. At 60 fps, k ≈ 0.0167
                 // gives ease ≈ 0.19 of the gap per frame.
                 var ease = 1f - Mathf.Exp(-k / 0.08f);
                 Level(l.surface, target, l.pitch, l.at, ease);
-                Level(l.steel, target2, l.pitch, l.at, ease);
+                Level(l.steel, targetSteel, l.pitch, l.at, ease);
                 // A wreck is dropped only once it is no longer fed and both sources have faded
                 // below 0.002. Keys are gathered first because a dictionary cannot be changed
                 // while it is being enumerated.
@@ -144,12 +144,12 @@ namespace Fragmentation
                 l = new Loop(); loops[w] = l;
             }
             l.last = Time.time; l.at = at;
-            float air=Air(at, out _);
+            float air = Air(at, out _);
             // log10(power) from 3.4 to 6 maps to 0..1. For example, power 100000 gives (5 - 3.4) /
             // 2.6 ≈ 0.62, times 0.9 ≈ 0.55, then scaled by air.
-            l.want = Mathf.Clamp01((Mathf.Log10(Mathf.Max(power, 1f)) - 3.4f) / 2.6f) * 0.9f*air;
+            l.want = Mathf.Clamp01((Mathf.Log10(Mathf.Max(power, 1f)) - 3.4f) / 2.6f) * 0.9f * air;
             // Only on paving. Full level arrives at about 10^5.8 and is capped at 0.75.
-            l.wantSteel = paved ? Mathf.Clamp01((Mathf.Log10(Mathf.Max(steelPower, 1f)) - 3.4f) / 2.4f) * 0.75f*air : 0f;
+            l.wantSteel = paved ? Mathf.Clamp01((Mathf.Log10(Mathf.Max(steelPower, 1f)) - 3.4f) / 2.4f) * 0.75f * air : 0f;
             // 0.72 at rest up to 1.25 at 70 m/s or more. At 35 m/s the pitch is about 0.99.
             l.pitch = Mathf.Lerp(0.72f, 1.25f, Mathf.Clamp01(speed / 70f));
             // The surface source is rebuilt when the ground switches between paved and soil. The
@@ -223,11 +223,11 @@ namespace Fragmentation
         static void Play(AudioClip clip, Vector3 at, float loud, float pitch)
         {
             if (clip == null || Hush.Paused) return;
-            float air=Air(at, out float speed);
+            float air = Air(at, out float speed);
             if (air <= 0f) return;
             if (holder == null) holder = new GameObject("Fragmentation sounds");
             while (pool.Count < Voices) pool.Add(Source(null, false, "Fragmentation sound"));
-            var vol2 = loud * air * Frag.Times(Frag.Loudness) * GameSettings.SHIP_VOLUME;
+            var volume = loud * air * Frag.Times(Frag.Loudness) * GameSettings.SHIP_VOLUME;
             AudioSource voice = null;
             // The search starts after the voice used last, so free voices are taken in turn.
             for (var i = 0; i < pool.Count; i++)
@@ -252,11 +252,11 @@ namespace Fragmentation
                 }
                 // A voice is taken over only if what it still has to play is quieter than the new
                 // sound.
-                if (pick < 0 || worst >= vol2) return;
+                if (pick < 0 || worst >= volume) return;
                 voice = pool[pick]; next = (pick + 1) % pool.Count;
             }
             voice.transform.position = at;
-            voice.clip = clip; voice.volume = vol2; voice.pitch = pitch;
+            voice.clip = clip; voice.volume = volume; voice.pitch = pitch;
             Dull(voice, at);
             var far = Far(at);
             // Sound travels at the local speed of sound, so 1000 m at 340 m/s starts about 2.9 s
@@ -461,7 +461,7 @@ namespace Fragmentation
                 // the level falls to 1/e after 882 samples.
                 ease[i] = Mathf.Exp(-1f / (Rate * r.U(.012f, .045f)));
             }
-            float hitA = 0, skit = 0, skitAt = Mathf.Exp(-1f / (Rate * .01f)), phase = 0, tearer = 1, tearAt = Mathf.Exp(-1f / (Rate * (soft ? .14f : .085f))), skitter = 1, skitterAt = Mathf.Exp(-1f / (Rate * .006f));
+            float hitA = 0, skit = 0, skitAt = Mathf.Exp(-1f / (Rate * .01f)), phase = 0, thump = 1, thumpAt = Mathf.Exp(-1f / (Rate * (soft ? .14f : .085f))), skitter = 1, skitterAt = Mathf.Exp(-1f / (Rate * .006f));
             var sus = new float[4]; var decay = new float[4];
             for (var j = 0; j < 4; j++) { sus[j] = 1; decay[j] = Mathf.Exp(-1f / (Rate * tail[j])); }
             for (var i = 0; i < n; i++)
@@ -470,8 +470,8 @@ namespace Fragmentation
                 // The thump starts at 1.7 times its base pitch and slides down with a 20 ms time
                 // constant.
                 phase += 2 * Mathf.PI * hit * (1 + .7f * Mathf.Exp(-t / .02f)) / Rate;
-                float sig = .9f * Mathf.Sin(phase) * tearer, noise = r.N();
-                tearer *= tearAt;
+                float sig = .9f * Mathf.Sin(phase) * thump, noise = r.N();
+                thump *= thumpAt;
                 sig += (soft ? .3f : 1.1f) * wob.Run(noise) * skitter; skitter *= skitterAt;
                 float burst = 0;
                 for (var c = 0; c < crumples; c++)
@@ -626,31 +626,31 @@ namespace Fragmentation
             float skidPhase = 0, skidRate = r.U(8, 18), pit = 0;
             var pitAt = Mathf.Exp(-1f / (Rate * (kind == 2 ? .03f : .004f)));
             // Catches per second: 28 on soil, 160 on steel and 90 on paving.
-            var thud = kind == 2 ? 28f : (kind == 1 ? 160f : 90f);
+            var catches = kind == 2 ? 28f : (kind == 1 ? 160f : 90f);
             var mod1 = r.U(1100, 1500); var mod2 = r.U(1500, 1900);
             float m1 = 0, m2 = 0, s1 = 0, s2 = 0;
-            float gulpA = 0, gulpTo = 0; float crumple = .8f, gulpAt = .8f;
+            float squeal = 0, squealWant = 0; float loud = .8f, loudWant = .8f;
             for (var i = 0; i < o.Length; i++)
             {
                 // Every 2205 samples (50 ms) the loudness target, squeal level and scrape rhythm
                 // are chosen again.
-                if (i % 2205 == 0) { gulpAt = r.U(.55f, 1); gulpTo = r.Chance(.4f) ? r.U(.3f, 1f) : 0; skidRate = Mathf.Clamp(skidRate + r.N() * 3, 6, 22); }
-                crumple += (gulpAt - crumple) * .0008f;
-                gulpA += (gulpTo - gulpA) * .0006f;
+                if (i % 2205 == 0) { loudWant = r.U(.55f, 1); squealWant = r.Chance(.4f) ? r.U(.3f, 1f) : 0; skidRate = Mathf.Clamp(skidRate + r.N() * 3, 6, 22); }
+                loud += (loudWant - loud) * .0008f;
+                squeal += (squealWant - squeal) * .0006f;
                 skidPhase += 2 * Mathf.PI * skidRate / Rate;
                 // On soil the scrape loses its rhythm and the low rumble is stronger.
-                var body2 = (kind == 2 ? 2.2f : .9f) * body.Run(r.N());
+                var rumble = (kind == 2 ? 2.2f : .9f) * body.Run(r.N());
                 var skid = kind == 2 ? 1f : .6f + .4f * Mathf.Sin(skidPhase + .6f * Mathf.Sin(skidPhase * .37f));
-                var sig = body2 + (kind == 2 ? .9f : (kind == 1 ? 1.8f : 1.7f)) * r1.Run(r.N()) * skid * crumple;
-                if (r.Chance(thud / Rate)) pit = r.U(.3f, 1f);
-                sig += (kind == 2 ? 1.4f : 2.6f) * r2.Run(pit * r.N()) * (kind == 2 ? 1 : 1); pit *= pitAt;
+                var sig = rumble + (kind == 2 ? .9f : (kind == 1 ? 1.8f : 1.7f)) * r1.Run(r.N()) * skid * loud;
+                if (r.Chance(catches / Rate)) pit = r.U(.3f, 1f);
+                sig += (kind == 2 ? 1.4f : 2.6f) * r2.Run(pit * r.N()); pit *= pitAt;
                 if (kind == 1)
                 {
                     m1 += r.N() * .002f - m1 * .0005f; s1 += 2 * Mathf.PI * mod1 * (1 + Mathf.Clamp(m1, -.08f, .08f)) / Rate;
                     m2 += r.N() * .002f - m2 * .0005f; s2 += 2 * Mathf.PI * mod2 * (1 + Mathf.Clamp(m2, -.08f, .08f)) / Rate;
-                    sig += .22f * gulpA * (Mathf.Sin(s1) + .6f * Mathf.Sin(s2));
+                    sig += .22f * squeal * (Mathf.Sin(s1) + .6f * Mathf.Sin(s2));
                 }
-                o[i] = sig * crumple;
+                o[i] = sig * loud;
             }
             // Seamless for the loop: blend the end back into the start over a moment.
             for (var i = 0; i < Rate / 4; i++)
