@@ -781,13 +781,13 @@ namespace Fragmentation
 					// step where it is known.
 					Vector3 first = h.lastKnown ? h.lastVelocity : body.At(at);
 					Vector3 second = hit != null && hit.lastKnown ? hit.lastVelocity : h.otherVelocity;
-					float inTo = -Vector3.Dot(first - second, up);
-					if (inTo > Floor(h)) { Collide(w, h, at, up, inTo, now); touchedAny = true; }
+					float closing = -Vector3.Dot(first - second, up);
+					if (closing > Floor(h)) { Collide(w, h, at, up, closing, now); touchedAny = true; }
 					// The graze along another craft wears the part as sliding along the ground does.
-					float slideInto = h.Tolerance;
-					if (h.slide > 0.5f * slideInto && h.pushed > 0f)
+					float tolerance = h.Tolerance;
+					if (h.slide > 0.5f * tolerance && h.pushed > 0f)
 					{
-						float friction = 0.5f * GrazeFriction * h.pushed * h.slide * Mathf.Clamp01((h.slide - 0.5f * slideInto) / slideInto);
+						float friction = 0.5f * GrazeFriction * h.pushed * h.slide * Mathf.Clamp01((h.slide - 0.5f * tolerance) / tolerance);
 						h.damage += friction / Capacity(h);
 						Hull hull = HullFor(h);
 						if (hull != null) hull.Grind(at, up, friction, SkinToughness(h));
